@@ -10,7 +10,6 @@ using DalroMex.Feather.GML.Parser.Expressions;
 using DalroMex.Feather.GML.Parser.Expressions.Statements;
 using DalroMex.Feather.GML.Parser.Visitors;
 using DalroMex.Feather.Rule.Compiler;
-using DalroMex.Feather.Rule.Compiler.RuntimeTypes;
 using DalroMex.Feather.Utility;
 using SolbeTec.Resources;
 using SwitchExpression = DalroMex.Feather.GML.Parser.Expressions.Statements.SwitchExpression;

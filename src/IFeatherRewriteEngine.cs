@@ -1,4 +1,3 @@
-using DalroMex.Feather.Text;
 using DalroMex.Feather.GML.Rewriting;
 
 namespace DalroMex.Feather

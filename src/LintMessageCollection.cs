@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using DalroMex.Feather.Config;
 using DalroMex.Feather.GML;
+using Lexer = DalroMex.Feather.GML.Lexer;
 
 namespace DalroMex.Feather;
 

@@ -3,7 +3,6 @@
  * through reflection on a property of a separate settings object. The message is fetched lazily
  * and cached until InvalidateLocalization clears it.
  */
-using DalroMex.Feather.GML.Parser.Diagnostics;
 using System;
 using System.Collections.Immutable;
 using System.Reflection;

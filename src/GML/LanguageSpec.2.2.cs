@@ -131,6 +131,72 @@ namespace DalroMex.Feather.GML
             // Only variables flagged Instance go in this set. IsVariableVisibleIn uses it to hide
             // instance variables inside struct and constructor contexts.
             instanceVariables = new HashSet<String>(xml.Variables.Where(x => x.Instance).Select(x => x.Name));
+            HasGmrtOnlyEntries = Functions.Any(LanguageSpec.IsGmrtOnly)
+                                 || Variables.Any(LanguageSpec.IsGmrtOnly)
+                                 || Constants.Any(LanguageSpec.IsGmrtOnly)
+                                 || Enumerations.Any(LanguageSpec.IsGmrtOnly);
+        }
+
+        private GameMakerLanguageSpec(Version version, Exception gml_spec_error, string gml_spec_error_path,
+            IReadOnlyCollection<GMLSpecFunction> functionList, IReadOnlyCollection<GMLSpecVariable> variableList,
+            IReadOnlyCollection<GMLSpecConstant> constantList, IReadOnlyCollection<GMLSpecStructure> structureList,
+            IReadOnlyCollection<GMLSpecEnumeration> enumerationList)
+        {
+            RuntimeVersion = version;
+            IsValidSpec = true;
+            GMLSpecError = gml_spec_error;
+            GMLSpecErrorPath = gml_spec_error_path;
+
+            Functions = functionList;
+            Variables = variableList;
+            Constants = constantList;
+            Structures = structureList;
+            Enumerations = enumerationList;
+
+            // ToDictionary throws ArgumentException when two entries share a Name, so each list must
+            // already hold unique names; Merge keeps the first entry per name, and ValidateSpec
+            // reports repeats in debug builds.
+            functions = Functions.ToDictionary(x => x.Name, x => x);
+            variables = Variables.ToDictionary(x => x.Name, x => x);
+            constants = Constants.ToDictionary(x => x.Name, x => x);
+            structures = Structures.ToDictionary(x => x.Name, x => x);
+            enumerations = Enumerations.ToDictionary(x => x.Name, x => x);
+
+            instanceVariables = new HashSet<string>(Variables.Where(x => x.Instance).Select(x => x.Name));
+
+            // Computed once here. A copy that ForTarget builds from filtered lists contains no
+            // GMRT-only items, so it reports false. Structures are not checked, which matches
+            // ForTarget passing them through unchanged.
+            HasGmrtOnlyEntries = Functions.Any(LanguageSpec.IsGmrtOnly)
+                                 || Variables.Any(LanguageSpec.IsGmrtOnly)
+                                 || Constants.Any(LanguageSpec.IsGmrtOnly)
+                                 || Enumerations.Any(LanguageSpec.IsGmrtOnly);
+        }
+
+        /// <summary>true when the spec includes at least one item that only GMRT runtimes provide</summary>
+        public bool HasGmrtOnlyEntries { get; }
+
+        /// <summary>
+        /// Returns this spec as-is when the target runtime is GMRT or nothing is GMRT-only,
+        /// otherwise builds a filtered copy with every GMRT-only function, variable, constant and enumeration removed.
+        /// </summary>
+        public GameMakerLanguageSpec ForTarget(bool targetIsGmrt)
+        {
+            static bool Keep(IGMLHideableItem item) => !LanguageSpec.IsGmrtOnly(item);
+
+            if (targetIsGmrt || !HasGmrtOnlyEntries)
+            {
+                return this;
+            }
+
+            // The version and error state carry over, and Structures is shared as is. The other four
+            // lists are copied without their GMRT-only items.
+            return new GameMakerLanguageSpec(RuntimeVersion, GMLSpecError, GMLSpecErrorPath,
+                Functions.Where(Keep).ToList(),
+                Variables.Where(Keep).ToList(),
+                Constants.Where(Keep).ToList(),
+                Structures,
+                Enumerations.Where(Keep).ToList());
         }
 
         /// <summary>

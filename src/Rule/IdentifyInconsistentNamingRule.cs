@@ -2,7 +2,7 @@ using System;
 using Feather.Logic;
 using DalroMex.Feather.Config;
 using DalroMex.Feather.GML;
-using DalroMex.Feather.GML.LanguageSpec;
+using static DalroMex.Feather.GML.LanguageSpec;
 using DalroMex.Feather.GML.Lexer;
 using DalroMex.Feather.GML.Parser.Expressions;
 using DalroMex.Feather.GML.Parser.Expressions.Statements;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Feather.Logic;
 using DalroMex.Feather.GML;
-using DalroMex.Feather.GML.LanguageSpec;
+using static DalroMex.Feather.GML.LanguageSpec;
 using DalroMex.Feather.GML.Parser.Expressions;
 using DalroMex.Feather.GML.Parser.Expressions.Statements;
 using DalroMex.Feather.GML.Parser.Visitors;

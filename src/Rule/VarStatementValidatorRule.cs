@@ -1,5 +1,4 @@
 using System.Linq;
-using Feather.Abstractions;
 using Feather.Logic;
 using DalroMex.Feather.GML.Lexer;
 using DalroMex.Feather.GML.Parser.Expressions;

@@ -7,8 +7,6 @@
  * of the macro body. The cursor is never reset, so one instance can be enumerated only once, and
  * after the input ends it yields EndOfStream without end, so callers must stop at the first one.
  */
-using DalroMex.Feather.GML.Config;
-using DalroMex.Feather.GML.Formatting;
 using DalroMex.Feather.GML.Parser;
 using DalroMex.Feather.GML.Parser.Visitors;
 using DalroMex.Feather.Utility;

@@ -7,7 +7,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
-using CoreResources;
 using DalroMex.Feather.GML;
 using DalroMex.Feather.GML.Lexer;
 using DalroMex.Feather.GML.Rewriting;

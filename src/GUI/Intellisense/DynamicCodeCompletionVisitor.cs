@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Feather.Logic;
-using DalroMex.Feather.GML.LanguageSpec;
+using static DalroMex.Feather.GML.LanguageSpec;
 using DalroMex.Feather.GML.Lexer;
 using DalroMex.Feather.GML.Parser;
 using DalroMex.Feather.GML.Parser.Expressions;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using DalroMex.Feather.GML.Lexer;
-using DalroMex.Feather.GML.LanguageSpec;
+using static DalroMex.Feather.GML.LanguageSpec;
 using DalroMex.Feather.GML.Parser.Expressions;
 using DalroMex.Feather.GML.Parser.Expressions.Statements;
 using DalroMex.Feather.GML.Parser.Visitors;

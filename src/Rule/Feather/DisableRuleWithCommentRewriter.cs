@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
-using Feather.Configs;
 using Feather.Logic;
 using DalroMex.Feather.Config;
 using DalroMex.Feather.GML.Lexer;

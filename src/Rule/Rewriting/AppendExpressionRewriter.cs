@@ -2,10 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using DalroMex.Feather.GML.Location;
 using DalroMex.Feather.GML.Parser.Expressions;
 using DalroMex.Feather.GML.Parser.Expressions.Statements;
-using DalroMex.Feather.GML.Parser.Tokens;
 using DalroMex.Feather.GML.Rewriting;
 using DalroMex.Feather.Utility;
 

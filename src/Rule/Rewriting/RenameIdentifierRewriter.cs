@@ -6,7 +6,6 @@ using DalroMex.Feather.GML;
 using DalroMex.Feather.GML.Lexer;
 using DalroMex.Feather.GML.Parser.Expressions;
 using DalroMex.Feather.GML.Parser.Expressions.Statements;
-using DalroMex.Feather.GML.Parser.SyntaxTokens;
 using DalroMex.Feather.GML.Rewriting;
 using DalroMex.Feather.Rule.Compiler;
 using DalroMex.Feather.Utility;

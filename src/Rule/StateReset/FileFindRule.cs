@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Feather.Abstractions;
 using DalroMex.Feather.GML.Parser.Expressions;
 using DalroMex.Feather.GML.Parser.Visitors;
 

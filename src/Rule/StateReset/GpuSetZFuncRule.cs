@@ -1,4 +1,3 @@
-using Feather.Abstractions;
 using DalroMex.Feather.GML.Parser.Expressions;
 using static DalroMex.Feather.GML.Parser.Evaluator;
 using DalroMex.Feather.GML.Parser.Visitors;

@@ -1,6 +1,5 @@
 using DalroMex.Feather.GML.Parser.Expressions;
 using DalroMex.Feather.GML.Parser.Expressions.Statements;
-using DalroMex.Feather.GML.Parser.Expressions.Statements.Resource;
 
 namespace DalroMex.Feather.GML.Parser.Visitors;
 

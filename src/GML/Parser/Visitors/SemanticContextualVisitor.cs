@@ -1,7 +1,6 @@
 using DalroMex.Feather.GML.Lexer;
 using DalroMex.Feather.GML.Parser.Expressions;
 using DalroMex.Feather.GML.Parser.Expressions.Statements;
-using DalroMex.Feather.GML.Parser.Expressions.Statements.Resource;
 
 namespace DalroMex.Feather.GML.Parser.Visitors;
 

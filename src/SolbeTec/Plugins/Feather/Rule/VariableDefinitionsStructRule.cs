@@ -1,6 +1,6 @@
 using Feather.Logic;
 using DalroMex.Feather;
-using DalroMex.Feather.ContextMetadata;
+using static DalroMex.Feather.ContextMetadata;
 using DalroMex.Feather.GML;
 using DalroMex.Feather.GML.Parser;
 using DalroMex.Feather.GML.Parser.Expressions;

@@ -1,7 +1,8 @@
 using Feather.Logic;
 using DalroMex.Feather;
-using DalroMex.Feather.ContextMetadata;
+using static DalroMex.Feather.ContextMetadata;
 using DalroMex.Feather.GML;
+using Lexer = DalroMex.Feather.GML.Lexer;
 using DalroMex.Feather.GML.Rewriting;
 using DalroMex.Feather.GUI.Intellisense;
 using DalroMex.Feather.Rule.Compiler;
