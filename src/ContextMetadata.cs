@@ -117,7 +117,7 @@ public sealed class ContextMetadata
     /// together with the bare argument identifier. Outside a script or function it raises GM1034
     /// and returns null.
     /// </summary>
-    public NamedParameter? AddParameter(Token? ident, int? index)
+    public NamedParameter? AddParameter(Token? ident, int? index = null)
     {
         const bool AssumeInitialized = true;
 

@@ -88,6 +88,10 @@ namespace DalroMex.Feather
         /// <summary>
         /// Indicates that this is a GML enum. In this case, completions are populated with known instances of enum entries.
         /// </summary>
-        Enum
+        Enum,
+        /// <summary>
+        /// Indicates that this is an anonymous function.
+        /// </summary>
+        Lambda
     }
 }

@@ -340,8 +340,8 @@ namespace DalroMex.Feather {
 				if (sender is GMExtensionFile.GMExtensionFile_FilesystemLink)
 					return;
 
-				this.ExtensionFunctions.Clear();
-				this.ExtensionConstants.Clear();
+				this.ExtensionFunctions.ClearTopLevel();
+				this.ExtensionConstants.ClearTopLevel();
 
 				foreach (var resource in GMProject.GetResourcesByType<GMExtension>()) {
 					var extension = (GMExtension)resource;
@@ -615,15 +615,14 @@ namespace DalroMex.Feather {
 
 			FeatherRuntime.SetAnalysisProgress(0.0f);
 
-			// Only script-owning contexts are marked dirty and rediscovered, with discovery
-			// filtered to constants. All contexts are then re-added to the dependency walker
-			// before the full parse.
+			// Only script-owning contexts are marked dirty and rediscovered, functions included.
+			// All contexts are then re-added to the dependency walker before the full parse.
 			foreach (var context in Contexts.ToList()) {
 				if (!context.OwnsScript)
 					continue;
 
 				context.SetDirty();
-				var comp = new GmlCompilerDiscovery(context, filterForConstants: true);
+				var comp = new GmlCompilerDiscovery(context, true);
 				context.Visit(comp);
 			}
 

@@ -108,7 +108,7 @@ public sealed class LintMessageCollection : IList<LintMessage>,
                     // This removes every project directive whose context shares this container,
                     // not just the ones made from this directive, and it does so again on each
                     // pass through the loop.
-                    context.Project.Directives.RemoveAll(x => x.Context.Container == context.Container);
+                    context.Project.Directives.RemoveAll(x => x.Context?.Container == context.Container);
                     // After the removal this adds an entry for the directive back into the project
                     // list.
                     ParseContextsDependentOnDirective(directive);

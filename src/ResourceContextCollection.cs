@@ -415,7 +415,7 @@ public sealed class ResourceContextCollection : IReadOnlyList<ResourceContext>
 				break;
 		}
 
-		var compiler = new GmlCompilerDiscovery(value);
+		var compiler = new GmlCompilerDiscovery(value, false);
 		value.Visit(compiler);
 		project.Dependencies.Add(value);
 	}
@@ -546,7 +546,7 @@ public sealed class ResourceContextCollection : IReadOnlyList<ResourceContext>
 		for (int i = 0; i < newContexts.Count; i++)
 		{
 			var context = newContexts[i];
-			var compiler = new GmlCompilerDiscovery(context, rediscoverMode: true);
+			var compiler = new GmlCompilerDiscovery(context, true);
 			context.Visit(compiler);
 
 			newContexts.AddRange(context.Meta.Functions);

@@ -43,11 +43,11 @@ namespace DalroMex.Feather.GML
 
         /// <summary>
         /// XmlSerializer finds this method by its naming convention, and writes the Locale
-        /// attribute only when it differs from EN.
+        /// attribute only when it differs from None.
         /// </summary>
         public bool ShouldSerializeLocale()
         {
-            return Locale != GmlLocale.EN;
+            return Locale != GmlLocale.None;
         }
 
         public static GUI.Intellisense.FeatherCompletionItem ToCodeCompItem(GMLSpecStructureField value)

@@ -159,7 +159,7 @@ namespace DalroMex.Feather.Rule
 			{
 				// The rewriter is staged and committed only when the quick fix runs, not when the
 				// fix is raised.
-				Rewriter rewriter = global::Feather.Logic.RewriteEngine.Stage(new Rewriter(startToken, context, false), Context!);
+				var rewriter = global::Feather.Logic.RewriteEngine.Stage(new Rewriter(startToken, context, false), Context!);
 				rewriter.Commit();
 			}
 		}

@@ -8,7 +8,7 @@ namespace DalroMex.Feather.Rule
 	[GmlVisitor]
 	internal sealed class FunctionCallsInArgumentsRule : ContextualVisitor
 	{
-		public FunctionCallsInArgumentsRule(SolbeTec.Resources.ResourceContext context)
+		public FunctionCallsInArgumentsRule(ResourceContext context)
 			: base(context)
 		{ }
 

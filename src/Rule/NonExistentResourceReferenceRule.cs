@@ -17,6 +17,7 @@ namespace DalroMex.Feather.Rule;
 /// GM1046: flags identifiers passed where a built-in function expects an asset, when they name no
 /// known asset or a value of another type; offers to create the asset.
 /// </summary>
+[GmlVisitor]
 internal sealed class NonExistentResourceReferenceRule : ContextualVisitor
 {
     private readonly Stack<ResourceContext> contextStack;

@@ -49,7 +49,7 @@ internal sealed class PotentiallyDangerousVariableDeclarationRule : ContextualVi
         loopStack--;
         
         expression.Conditional.Accept(this);
-        return base.Visit(expression);
+        return 0;
     }
 
     public override int Visit(ForExpression expression)

@@ -32,7 +32,7 @@ public static class RewriteEngine
     /// </summary>
     /// <param name="visitor">Rewrite visitor to use</param>
     /// <returns>Associated rewrite stage</returns>
-    public static RewriteStage Stage(RewriteVisitor visitor, ResourceContext targetContext)
+    public static RewriteStage Stage(RewriteVisitor visitor, ResourceContext targetContext = null)
     {
         if (visitor == null)
         {

@@ -10,7 +10,7 @@ namespace DalroMex.Feather.GML.Parser;
 /// </summary>
 internal static class Evaluator
 {
-	public static bool? EvaluateBool(Expression expression)
+	public static bool? EvaluateBool(this Expression expression)
 	{
 		// Literals that came from a macro expansion are not evaluated, because the macro could be
 		// redefined elsewhere.
@@ -36,7 +36,7 @@ internal static class Evaluator
 		return null;
 	}
 
-	public static double? EvaluateNumber(Expression expression)
+	public static double? EvaluateNumber(this Expression expression)
 	{
 		if (expression is BooleanExpression bexpr)
 		{
@@ -51,7 +51,7 @@ internal static class Evaluator
 		return null;
 	}
 
-	public static bool? EvaluatesToBuiltin(Expression expression, string expects)
+	public static bool? EvaluatesToBuiltin(this Expression expression, string expects)
 	{
 		if (expression is IdentifierExpression ident)
 		{
@@ -73,7 +73,7 @@ internal static class Evaluator
 		return null;
 	}
 
-	public static bool? EvaluatesToNullable(Expression expression)
+	public static bool? EvaluatesToNullable(this Expression expression)
 	{
 		if (expression is IdentifierExpression ident)
 		{
@@ -141,7 +141,7 @@ internal static class Evaluator
 	/// false on a definite mismatch or when too few arguments are given, and null as soon as any
 	/// checked argument is unknown.
 	/// </summary>
-	public static bool? ExpectArguments(CallExpression expression, params ArgSpec[] expects)
+	public static bool? ExpectArguments(this CallExpression expression, params ArgSpec[] expects)
 	{
 		var args = expression.Arguments;
 		var expectLen = expects.Length;

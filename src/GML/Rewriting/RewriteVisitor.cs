@@ -27,6 +27,8 @@ public abstract class RewriteVisitor : IExpressionVisitor<Expression>
 		DidModifyAst = true;
 	}
 
+	public void ResetDidModifyAst(bool value) => DidModifyAst = value;
+
 	public virtual Expression Visit(FunctionExpression expression)
 	{
 		// The body and base call are both optional here, so a declaration without a body or a

@@ -246,7 +246,7 @@ public sealed class CodeCompletionDriver {
         var globalContext = localContext!.CallingContext;
         
         var (localVar, _, isInWith) =
-            ContextUtility.ResolveVariableFromPath(fullPath, localContext, selfContext, otherContext, allowVar: true);
+            ContextUtility.ResolveVariableFromPath(fullPath, localContext, selfContext, otherContext, ignoreTrailingIdent: true);
 
         if (cancelToken.IsCancellationRequested)
             return;
@@ -605,15 +605,15 @@ public sealed class CodeCompletionDriver {
         // Deprecated spec entries are excluded, and only default-locale entries plus those of
         // CurrentLocale are kept.
         newDefn.AddRange(LanguageSpec.Spec.Functions.Where(IsAllowedForCodeCompletion).Where(x =>
-            x.Locale == GmlLocale.Default || x.Locale == CurrentLocale).Select(x =>
+            x.Locale == GmlLocale.None || x.Locale == CurrentLocale).Select(x =>
             GMLSpecFunction.ToCodeCompItem(x, UseLegacyBehavior)));
         newDefn.AddRange(LanguageSpec.Spec.Variables.Where(IsAllowedForCodeCompletion).Where(x =>
-            x.Locale == GmlLocale.Default || x.Locale == CurrentLocale).Select(GMLSpecVariable.ToCodeCompItem));
+            x.Locale == GmlLocale.None || x.Locale == CurrentLocale).Select(GMLSpecVariable.ToCodeCompItem));
         // Constants whose name starts with '$' are never offered.
         newDefn.AddRange(LanguageSpec.Spec.Constants.Where(IsAllowedForCodeCompletion).Where(x =>
-            x.Locale == GmlLocale.Default || x.Locale == CurrentLocale).Where(x => !x.Name.StartsWith('$')).Select(GMLSpecConstant.ToCodeCompItem));
+            x.Locale == GmlLocale.None || x.Locale == CurrentLocale).Where(x => !x.Name.StartsWith('$')).Select(GMLSpecConstant.ToCodeCompItem));
         newDefn.AddRange(LanguageSpec.Spec.Enumerations.Where(IsAllowedForCodeCompletion).Where(x =>
-            x.Locale == GmlLocale.Default || x.Locale == CurrentLocale).Select(GMLSpecEnumeration.ToCodeCompItem));
+            x.Locale == GmlLocale.None || x.Locale == CurrentLocale).Select(GMLSpecEnumeration.ToCodeCompItem));
 
         languageDefinition = newDefn;
         // Built-in instance variables are kept separately because ResolveStatic adds them only for

@@ -44,7 +44,7 @@ public sealed class FeatherCompletionItem
         }
     }
 
-    public FeatherCompletionItem(FeatherCompletionItemKind kind, GmlType type, string name, string insertText, Func<string> getDocumentation)
+    public FeatherCompletionItem(FeatherCompletionItemKind kind, GmlType type, string name, string insertText, Func<string> getDocumentation = null)
     {
         Kind = kind;
         Type = type;
@@ -53,7 +53,7 @@ public sealed class FeatherCompletionItem
         this.getDocumentation = getDocumentation;
     }
 
-    public FeatherCompletionItem(FeatherCompletionItemKind kind, GmlType type, string name, Func<string> getDocumentation) : this(kind, type, name, null, getDocumentation)
+    public FeatherCompletionItem(FeatherCompletionItemKind kind, GmlType type, string name, Func<string> detail = null) : this(kind, type, name, null, detail)
     { }
 
     public override string ToString() => $"[{Kind}] '{Name}': {Type}";

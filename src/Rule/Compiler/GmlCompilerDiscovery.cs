@@ -130,7 +130,7 @@ public sealed class GmlCompilerDiscovery : ContextualVisitor
                 // right side is not searched for functions.
                 if (accessor?.Value == "global")
                 {
-                    Context.Meta.AddGlobalField(field!.Value, Context.Project.AddContext(Context.Group, Context.Owner, field.Value, Context.File, ContextType.GlobalVariable, Context.RootExpression));
+                    Context.Meta.AddGlobal(field!.Value);
                     return 0;
                 }
             }

@@ -24,10 +24,10 @@ internal sealed class GpuStackRule(ResourceContext context)
         switch (expression.Function)
         {
             case "gpu_push_state":
-                SetRange(+1);
+                SetRange(+1, true);
                 break;
             case "gpu_pop_state":
-                SetRange(-1);
+                SetRange(-1, true);
                 break;
         }
         // Once pushes and pops balance (e.g. push, push, pop, pop gives 0), nothing is left to

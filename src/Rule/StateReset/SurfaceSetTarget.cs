@@ -51,10 +51,10 @@ internal sealed class SurfaceSetTarget(ResourceContext context)
                 // Keeps the first unmatched set call as the reported location. Nested sets only
                 // raise the count.
                 Source ??= expression;
-                SetRange(1);
+                SetRange(1, true);
                 break;
             case "surface_reset_target":
-                SetRange(-1);
+                SetRange(-1, true);
                 break;
         }
         // A balanced count clears the location. For example, set, set_ext, reset, reset returns to

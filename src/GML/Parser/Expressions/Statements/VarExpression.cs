@@ -85,7 +85,7 @@ public sealed class VarExpression : Expression
         /// name token.
         /// </summary>
         public Token EndToken => CommaToken ?? Initializer?.EndToken ?? AssignmentToken ?? Token;
-        public Declaration(Token token, Token assignmentToken, Expression initializer, Token commaToken)
+        public Declaration(Token token, Token assignmentToken, Expression initializer, Token commaToken = null)
         {
             Token = token;
             AssignmentToken = assignmentToken;

@@ -86,7 +86,7 @@ namespace SolbeTec.Plugins.Feather.Rule
                 {
                     ObjectUtility.AddNewProperty(gmObject, varDef.Key, varDef.Value);
                     DalroMex.Feather.FeatherRuntime.ParseContext(Context);
-                }, tag: "10_Ungrouped");
+                }, group: "10_Ungrouped");
 
                 // invalidDefs is never empty here, so the "add all" fix is offered on every
                 // invalid key.
@@ -100,7 +100,7 @@ namespace SolbeTec.Plugins.Feather.Rule
                             ObjectUtility.AddNewProperty(gmObject, idDef.Key, idDef.Value);
                         }
                         DalroMex.Feather.FeatherRuntime.ParseContext(Context);
-                    }, tag: "10_Ungrouped");
+                    }, group: "10_Ungrouped");
                 }
             }
         }

@@ -340,6 +340,17 @@ namespace SolbeTec.Plugins.Feather.Utility
             return (chainedVariable, prefixExpression, isTrailingPath);
         }
 
+        /// <summary>
+        /// Finds a static of the function being compiled: while self is the global context, statics
+        /// are declared into the local context (GmlCompiler's var declaration).
+        /// </summary>
+        public static bool TryGetOwnStatic(ResourceContext localContext, ResourceContext selfContext, string ident, out GmlVariable variable)
+        {
+            variable = null;
+            return localContext != null && selfContext == localContext.Project.Global
+                && localContext.Meta.StaticVariables.TryGetValue(ident, out variable);
+        }
+
         public static IReadOnlyList<string> MacroExpandExpression(string path, FeatherProject project)
         {
             // split the chain an expression
