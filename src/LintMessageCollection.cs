@@ -28,6 +28,8 @@ public sealed class LintMessageCollection : IList<LintMessage>,
         set => messages[index] = value;
     }
 
+    public LintMessageCollection() : this(null) { }
+
     public LintMessageCollection(ResourceContext context)
     {
         this.context = context;

@@ -119,8 +119,8 @@ namespace DalroMex.Feather.GML.Lexer {
                 case TokenType.Identifier:
                 case TokenType.Number:
                 case TokenType.String:
-                case TokenType.StringVerbatim:
-                case TokenType.StringVerbatimSingleQuote:
+                case TokenType.LiteralStringDouble:
+                case TokenType.LiteralStringSingle:
                 case TokenType.TemplateString:
                 case TokenType.TemplateStringPart: {
                         string stringifiedValue = Value;

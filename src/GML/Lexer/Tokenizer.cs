@@ -60,7 +60,7 @@ namespace DalroMex.Feather.GML.Lexer {
         private static readonly OperatorDictionary Operators;
         private static readonly Dictionary<string, TokenType> Keywords;
 
-        public Tokenizer(string source, ResourceBase resourceId, LintMessageCollection lintMessages, IReadOnlyDictionary<string, GmlMacro> macros) {
+        public Tokenizer(string source, ResourceBase resourceId, LintMessageCollection lintMessages, IReadOnlyDictionary<string, GmlMacro> macros = null) {
             this.source = source ?? throw new ArgumentNullException(nameof(source));
             length = source.Length;
             this.resourceId = resourceId ?? throw new ArgumentNullException(nameof(resourceId));
@@ -115,7 +115,7 @@ namespace DalroMex.Feather.GML.Lexer {
                     char terminator = TakeChar(); // either " or ', as only these can terminate strings
                     TokenType tokenType;
                     if (isVerbatim) {
-                        tokenType = terminator == '"' ? TokenType.StringVerbatim : TokenType.StringVerbatimSingleQuote;
+                        tokenType = terminator == '"' ? TokenType.LiteralStringDouble : TokenType.LiteralStringSingle;
                     } else if (isTemplateTail) {
                         // Closes the interpolation whose brace was just consumed.
                         templateBraceDepths.Pop();

@@ -17,14 +17,17 @@ namespace DalroMex.Feather.GML.Rewriting
     {
         /// <summary>
         /// Writes tokens one by one and adds the string delimiters that token values do not hold.
-        /// The two flags carry template state from token to token, so all tokens of a template must
+        /// The flag carries template state from token to token, so all tokens of a template must
         /// go through one instance.
         /// </summary>
         private sealed class TokenStringBuilder
         {
-            private bool inTemplateString;
-
-            private bool inInterpolation;
+            /// <summary>
+            /// Set after a template's text piece (TemplateString or TemplateStringPart). The piece
+            /// ended at '{' unless the next token is the TemplateStringTerminator, so that '{' is
+            /// written when the next token comes, ahead of its whitespace.
+            /// </summary>
+            private bool afterTemplateText;
 
             private readonly StringBuilder builder;
 
@@ -41,40 +44,31 @@ namespace DalroMex.Feather.GML.Rewriting
                 // checking them first.
                 if (token == null)
                     return;
+                if (this.afterTemplateText && token.Type != TokenType.TemplateStringTerminator)
+                    this.builder.Append('{');
+                this.afterTemplateText = token.Type is TokenType.TemplateString or TokenType.TemplateStringPart;
                 if (token.Whitespace != null)
                     this.builder.Append(token.Whitespace);
-                // Verbatim literals reopen with @" or @'. A template start opens $" and switches
-                // to template mode.
+                // Verbatim literals reopen with @" or @'. A template start opens $", and each later
+                // template piece starts with the '}' that closes the interpolation before it.
                 if (token.Type == TokenType.LiteralStringDouble)
                     this.builder.Append("@\"");
                 else if (token.Type == TokenType.LiteralStringSingle)
                     this.builder.Append("@'");
-                else if (token.Type == TokenType.TemplateString) {
-                    this.inTemplateString = true;
+                else if (token.Type == TokenType.TemplateString)
                     this.builder.Append("$\"");
-                } else if (token.Type == TokenType.String) {
-                    if (!this.inTemplateString)
-                        this.builder.Append('"');
-                    else if (this.inInterpolation)
-                        this.builder.Append('}');
-                    this.inInterpolation = false;
-                } else if (this.inTemplateString && !this.inInterpolation && token.Type != TokenType.TemplateStringTerminator) {
-                    this.inInterpolation = true;
-                    this.builder.Append('{');
-                }
+                else if (token.Type == TokenType.TemplateStringPart)
+                    this.builder.Append('}');
+                else if (token.Type == TokenType.String)
+                    this.builder.Append('"');
                 if (token.Value != null)
                     this.builder.Append(token.Value);
-                // Plain and @" strings close with " only outside a template, while @' always
-                // closes with '. The terminator leaves template mode and closes the $" string.
-                if (!this.inTemplateString && (token.Type == TokenType.String || token.Type == TokenType.LiteralStringDouble))
+                // Plain and @" strings close with ", and @' closes with '. The terminator closes
+                // the $" string.
+                if (token.Type is TokenType.String or TokenType.LiteralStringDouble or TokenType.TemplateStringTerminator)
                     this.builder.Append('"');
                 else if (token.Type == TokenType.LiteralStringSingle)
                     builder.Append('\'');
-                else if (token.Type == TokenType.TemplateStringTerminator) {
-                    this.inTemplateString = false;
-                    this.inInterpolation = false;
-                    this.builder.Append('"');
-                }
             }
 
             public override string ToString()
@@ -210,7 +204,12 @@ namespace DalroMex.Feather.GML.Rewriting
             // The opening brace is the node's Token and the closing one is RightBraceToken. A
             // value is printed only after a colon, so a key without one prints alone.
             foreach (var definition in expression.Definitions) {
-                this.PrintToken(definition.KeyToken);
+                // A nameof(...) key prints as written, not as its made-up string key.
+                if (definition.NameOfTokens != null) {
+                    foreach (var token in definition.NameOfTokens)
+                        this.PrintToken(token);
+                } else
+                    this.PrintToken(definition.KeyToken);
                 if (definition.Colon != null) {
                     this.PrintToken(definition.Colon);
                     definition.Value?.Accept(this);
@@ -513,7 +512,7 @@ namespace DalroMex.Feather.GML.Rewriting
 
         public int Visit(ScopedIdentifierExpression expression)
         {
-            this.PrintToken(expression.LeftBraceToken);
+            this.PrintToken(expression.LeftParenToken);
             this.PrintToken(expression.Token);
             for (int i = 0; i < expression.PackageIdTokens.Count; i++)
                 this.PrintToken(expression.PackageIdTokens[i]);

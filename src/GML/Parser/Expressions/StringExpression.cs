@@ -15,8 +15,8 @@ public sealed class StringExpression : Expression
 	/// <summary>
 	/// Literal and template are separate checks, so a token of any other type counts as neither.
 	/// </summary>
-	public bool IsLiteral => Token.Type is TokenType.LiteralString 
-	                                    or TokenType.VerbatimString;
+	public bool IsLiteral => Token.Type is TokenType.LiteralStringDouble 
+	                                    or TokenType.LiteralStringSingle;
 	public bool IsTemplate => Token.Type is TokenType.TemplateString;
 	
 	public IReadOnlyList<Expression> TemplateExpressions { get; }

@@ -71,6 +71,11 @@ public sealed class StructLiteralExpression : Expression
 		public Token? Colon { get; }
 		public Expression Value { get; }
 		public Token? Comma { get; }
+		/// <summary>
+		/// For a nameof(...) key, the tokens as written (nameof, the parentheses and what they
+		/// enclose); KeyToken is then a made-up string token and is not printed. Null otherwise.
+		/// </summary>
+		public IReadOnlyList<Token>? NameOfTokens { get; init; }
 		
 		public Definition( Token key, Token? colon, Expression value, Token? comma )
 		{

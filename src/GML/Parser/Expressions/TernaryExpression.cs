@@ -16,14 +16,13 @@ public sealed class TernaryExpression : Expression
     public Token? ColonToken { get; }
 
     /// <summary>
-    /// Starts at the condition's own token, not its StartToken, so a compound condition may begin
-    /// earlier than this reports.
+    /// Starts where the condition starts, so a compound condition is covered whole.
     /// </summary>
-    public override Token StartToken => Conditional == null ? Token : Conditional.Token;
+    public override Token StartToken => Conditional == null ? Token : Conditional.StartToken;
     /// <summary>
     /// Null when there is no else branch.
     /// </summary>
-    public override Token? EndToken => Else?.Token;
+    public override Token? EndToken => Else?.EndToken;
 
     public TernaryExpression( Token        token, Token? colonToken, Expression? conditional, Expression?       thenExpression, Expression? elseExpression )
 	    : base( token )

@@ -23,8 +23,8 @@ namespace DalroMex.Feather.GML.Parser.Parselets
 			
 			// The right operand is parsed at this operator's own precedence, which makes chains of
 			// operators at the same level left-associative; the flag passed along is true only for
-			// And, Or and Xor.
-			bool isLogical = token.Type is TokenType.And or TokenType.Or or TokenType.Xor;
+			// ConditionalAnd, ConditionalOr and ConditionalXor.
+			bool isLogical = token.Type is TokenType.ConditionalAnd or TokenType.ConditionalOr or TokenType.ConditionalXor;
 			Expression right = parser.ParseExpression(Precedence, isLogical);
 
 			return new BinaryOperatorExpression(token, left, token.Type, right);

@@ -19,8 +19,8 @@ namespace DalroMex.Feather.GML.Parser.Parselets
             Expression expression = parser.ParseExpression(precedence, false);
 
             // A minus written directly against a number literal folds into a negative literal:
-            // "-5" gives a number -5 whose text is "-5", whereas "- 5" stays a prefix node.
-            if (token.Type == TokenType.Subtract && expression is NumberExpression number && string.IsNullOrEmpty(number.Token.Whitespace))
+            // "-5" gives a number -5 whose text is "-5", whereas "- 5" and "-(5)" stay prefix nodes.
+            if (token.Type == TokenType.Subtract && expression is NumberExpression number && number.LeftParenToken == null && string.IsNullOrEmpty(number.Token.Whitespace))
             {
                 token.Value = "-" + number.Token.Value;
                 return new NumberExpression(token, -number.Value);

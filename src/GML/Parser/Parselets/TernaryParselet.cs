@@ -12,7 +12,7 @@ using Lexer;
 /// </summary>
 internal sealed class TernaryParselet : IInfixExpressionParselet {
     /// <inheritdoc/>
-    public int Precedence => (int)Lexer.Precedence.Conditional;
+    public int Precedence => PrecedenceTable.Ternary;
 
     /// <inheritdoc/>
     public Expression Parse(Parser parser, Expression left, Token token) {

@@ -18,7 +18,7 @@ using Lexer;
 internal sealed class NewParselet : IPrefixExpressionParselet {
     /// <inheritdoc/>
     public Expression Parse(Parser parser, Token token) {
-        Expression expression = parser.ParseExpression(Lexer.Precedence.New, false);
+        Expression expression = parser.ParseExpression(PrecedenceTable.New, false);
 
         // Detect special case for "Foo.Bar.Baz.new()"
         if (expression is CallExpression callExpression) {
