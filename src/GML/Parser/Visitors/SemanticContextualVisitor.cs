@@ -737,8 +737,8 @@ public class SemanticContextualVisitor : ContextualVisitor
             // Short-circuit operators: the right operand is treated as maybe evaluated.
             case TokenType.NullishCoalesce:
             case TokenType.NullishCoalesceAssign:
-            case TokenType.And:
-            case TokenType.AndAssign:
+            case TokenType.ConditionalAnd:
+            case TokenType.ConditionalOr:
                 expression.Left.Accept(this);
                 //The right side may or may not be evaluated, same as a ternary
                 ScopeBegin();
