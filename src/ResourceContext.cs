@@ -12,7 +12,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using SolbeTec;
-using SolbeTec.IO;
 using SolbeTec.Resources;
 using DalroMex.Feather.GML.Lexer;
 using DalroMex.Feather.GML.Parser;

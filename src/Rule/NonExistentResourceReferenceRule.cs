@@ -8,7 +8,6 @@ using DalroMex.Feather.GML.Parser.Expressions;
 using DalroMex.Feather.GML.Parser.Expressions.Statements;
 using DalroMex.Feather.GML.Parser.Visitors;
 using DalroMex.Feather.Rule.Compiler;
-using SolbeTec.Json;
 using SolbeTec.Resources;
 
 namespace DalroMex.Feather.Rule;

@@ -11,10 +11,8 @@ using DalroMex.Feather.GML;
 using DalroMex.Feather.GML.Lexer;
 using DalroMex.Feather.GML.Rewriting;
 using DalroMex.Feather.Rule.Compiler;
-using SolbeTec.Core.Serialization.ResourceTrees;
 using SolbeTec.Plugins.Feather.Utility;
 using SolbeTec.Resources;
-using SolbeTec.Server.Serialization;
 using SolbeTec.Core.Utils;
 
 namespace DalroMex.Feather.GUI.Intellisense;
