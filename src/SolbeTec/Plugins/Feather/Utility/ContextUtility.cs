@@ -463,7 +463,7 @@ namespace SolbeTec.Plugins.Feather.Utility
             var outTokens = new List<Lexer.Token>(macro.BodyTokens.Count);
             foreach (var token in macro.BodyTokens)
             {
-                if (token.Type == Lexer.eToken.Identifier && project.Macros.TryGetValue(token.Value, out var subMacro))
+                if (token.Type == Lexer.TokenType.Identifier && project.Macros.TryGetValue(token.Value, out var subMacro))
                 {
                     // recursion guasrd
                     seenMacros ??= [];
