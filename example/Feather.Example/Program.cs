@@ -61,8 +61,7 @@ public static class Program
     {
         FeatherRuntime.ParseProject(true);
         host.RunJobs();
-        foreach (var context in host.Project.Contexts.Where(x => x.OwnsScript).OrderBy(x => x.Name, StringComparer.Ordinal))
-            PrintMessages(host, context);
+        PrintMessages(host, host.Project.Contexts);
     }
 
     public static void Relint(HostRuntime host, ResourceContext context)
@@ -70,13 +69,19 @@ public static class Program
         FeatherRuntime.HACK_FileCache_Remove(context.Container);
         FeatherRuntime.ParseContext(context);
         host.RunJobs();
-        PrintMessages(host, context);
+        PrintMessages(host, host.Project.Contexts.Where(x => x.Container == context.Container));
     }
 
-    private static void PrintMessages(HostRuntime host, ResourceContext context)
+    /// <summary>
+    /// Prints the messages of the contexts (a script's functions hold their own) by the resource
+    /// they lie in: resource, line:column, code, severity, text.
+    /// </summary>
+    private static void PrintMessages(HostRuntime host, IEnumerable<ResourceContext> contexts)
     {
-        foreach (var message in context.Messages.OrderBy(x => x.StartToken?.Line).ThenBy(x => x.StartToken?.Column))
-            host.Output.WriteLine($"{context.Name} {message.StartToken?.Line}:{message.StartToken?.Column} {message.Code} {message.Type} {message.Content}");
+        var messages = contexts.SelectMany(x => x.Messages)
+            .OrderBy(x => x.ResourceName, StringComparer.Ordinal).ThenBy(x => x.StartToken?.Line).ThenBy(x => x.StartToken?.Column);
+        foreach (var message in messages)
+            host.Output.WriteLine($"{message.ResourceName} {message.StartToken?.Line}:{message.StartToken?.Column} {message.Code} {message.Type} {message.Content}");
     }
 
 #pragma warning disable CS0618 // PrintAstVisitor is the library's debugging dump, which is what this command shows.
