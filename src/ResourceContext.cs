@@ -408,7 +408,10 @@ public sealed class ResourceContext
 		catch ( FatalParserException e )
 		{
 			// A fatal parser error becomes one GM1100 error at the token where parsing stopped,
-			// and the remaining visitors are not run.
+			// after the tokenizer's messages, and the remaining visitors are not run. The messages
+			// of the previous analysis, and those that visits of the failed text added, are dropped.
+			Messages.Clear();
+			Messages.AddRange( astMessages );
 			Messages.Add( LintType.Error, e.Token, "GM1100", e.Message );
 		}
 		catch ( InsufficientExecutionStackException ) when ( analysisNesting > 1 )

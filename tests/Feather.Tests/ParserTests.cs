@@ -29,13 +29,4 @@ public class ParserTests
         Assert.Equal(text, ReprintBuilder.Build(parsed.Script));
         Assert.Equal(text.Replace("\n", "\r\n"), ReprintBuilder.Build(Parse(text.Replace("\n", "\r\n")).Script));
     }
-
-    [Fact]
-    public void MissingParenStopsAtTheTokenFound()
-    {
-        var error = Assert.Throws<FatalParserException>(() => Parse("var a = 1;\nshow_debug_message(a, 2;\n"));
-
-        Assert.Equal((2, 24), (error.Token.Line, error.Token.Column));
-        Assert.Equal(";", error.Token.Value);
-    }
 }

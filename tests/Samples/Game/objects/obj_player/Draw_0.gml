@@ -1,0 +1,2 @@
+draw_self();
+gpu_push_state();

@@ -1,0 +1,2 @@
+x += speed_max;
+if (target == undefined) target = noone;
