@@ -1,5 +1,9 @@
 using DalroMex.Feather;
 using DalroMex.Feather.GML.Parser.Visitors.Debugging;
+using DalroMex.Feather.Rule.Compiler;
+using DalroMex.Feather.Rule.Rewriting;
+using Feather.Logic;
+using SolbeTec.Plugins.Feather.Utility;
 
 namespace Feather.Example;
 
@@ -14,6 +18,12 @@ public static class Program
           lint <project>               parse all and print every message
           lint <project> <resource>    re-lint one resource, read afresh from its file
           ast <project> <resource>     print the resource's syntax tree
+          fixes <project> <resource>   list the resource's quick fixes, numbered
+          fix <project> <resource> <n> apply quick fix n and print the files it changed
+          rename <project> <resource> <line> <column> <new name>
+                                       rename the identifier at that place across the project
+          rename-asset <project> <old name> <new name>
+                                       rename an asset; its references follow when the settings say so
         A resource is named as lint prints it, e.g. scr_util or obj_player:Step_0.
         """;
 
@@ -51,6 +61,26 @@ public static class Program
             case "ast":
                 host.Output.Write(PrintAst(host.FindContext(args[0])));
                 return true;
+            case "fixes":
+                var fixes = QuickFixes(host, host.FindContext(args[0]));
+                for (int i = 0; i < fixes.Count; i++)
+                    host.Output.WriteLine($"{i + 1} {fixes[i].Line + 1}:{fixes[i].ColumnStart + 1}-{fixes[i].ColumnEnd} {fixes[i].Group} {fixes[i].Description}");
+                return true;
+            case "fix":
+                var fix = QuickFixes(host, host.FindContext(args[0])).ElementAtOrDefault(int.Parse(args[1]) - 1)
+                    ?? throw new ArgumentException($"No quick fix {args[1]} for {args[0]}.");
+                PrintChanges(host, fix.Action);
+                return true;
+            case "rename":
+                var variable = VariableAt(host.FindContext(args[0]), int.Parse(args[1]), int.Parse(args[2]))
+                    ?? throw new ArgumentException($"No identifier at {args[1]}:{args[2]} in {args[0]}.");
+                PrintChanges(host, () => RewriteEngine.Stage(new RenameIdentifierRewriter(variable, args[3])).Commit());
+                return true;
+            case "rename-asset":
+                var asset = host.Folder.GMProject.FindResourceByName(args[0])
+                    ?? throw new ArgumentException($"No asset '{args[0]}' in the project.");
+                PrintChanges(host, () => host.Folder.Rename(asset, args[1]));
+                return true;
             default:
                 Console.Error.WriteLine(Usage);
                 return false;
@@ -83,6 +113,43 @@ public static class Program
         foreach (var message in messages)
             host.Output.WriteLine($"{message.ResourceName} {message.StartToken?.Line}:{message.StartToken?.Column} {message.Code} {message.Type} {message.Content}");
     }
+
+    /// <summary>The quick fixes of the resource and of the functions it declares, after a lint.</summary>
+    public static List<QuickFixAction> QuickFixes(HostRuntime host, ResourceContext context)
+    {
+        FeatherRuntime.ParseProject(true);
+        host.RunJobs();
+        return host.Project.Contexts.Where(x => x.Container == context.Container).SelectMany(x => x.QuickFixes).ToList();
+    }
+
+    /// <summary>
+    /// The variable that the identifier at a place (1-based line and column) names, resolved as
+    /// the editor does; null when no identifier is there.
+    /// </summary>
+    public static GmlVariable VariableAt(ResourceContext context, int line, int column)
+    {
+        context.GetExpressionAtPosition(line - 1, column, out var word, out _, out _);
+        if (string.IsNullOrEmpty(word))
+            return null;
+        ContextUtility.ResolveContextAtPosition(context, line - 1, column - 1, out var local, out var self, out var other);
+        return ContextUtility.ResolveVariableFromPath(word, local, self, other, false).variable;
+    }
+
+    /// <summary>Runs a change, lets the library reparse as it asks, and prints each file that changed.</summary>
+    private static void PrintChanges(HostRuntime host, Action change)
+    {
+        var before = Snapshot(host.Folder.Root);
+        change();
+        host.RunJobs();
+        host.Folder.SaveFiles();
+        host.Folder.Save();
+        foreach (var (path, text) in Snapshot(host.Folder.Root).Where(x => before.GetValueOrDefault(x.Key) != x.Value))
+            host.Output.Write($"--- {path}\n{text}{(text.EndsWith('\n') ? "" : "\n")}");
+    }
+
+    private static SortedDictionary<string, string> Snapshot(string root) =>
+        new(Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories)
+            .ToDictionary(x => Path.GetRelativePath(root, x).Replace('\\', '/'), File.ReadAllText), StringComparer.Ordinal);
 
 #pragma warning disable CS0618 // PrintAstVisitor is the library's debugging dump, which is what this command shows.
     public static string PrintAst(ResourceContext context)

@@ -28,6 +28,8 @@ public sealed class ProjectFolder
     /// </summary>
     private readonly Dictionary<string, string> fileCache = new();
     private readonly HashSet<string> unsaved = new();
+    /// <summary>The project file as last read or written, to tell whether the project changed since.</summary>
+    private string savedProject;
 
     public string Root { get; }
     public GMProject GMProject { get; }
@@ -90,7 +92,9 @@ public sealed class ProjectFolder
                 project.AddResource(asset);
             }
         }
-        return new ProjectFolder(root, project);
+        var folder = new ProjectFolder(root, project);
+        folder.savedProject = folder.Serialize();
+        return folder;
     }
 
     /// <summary>Events are named as the editor names them: "Create_0", "Alarm_2", "Collision_obj_wall".</summary>
@@ -104,8 +108,40 @@ public sealed class ProjectFolder
             : new GMEvent { name = name, eventType = kind, eventNum = int.Parse(number) };
     }
 
-    /// <summary>Writes project.json from the stand-in project as it stands now.</summary>
+    /// <summary>Writes project.json when the stand-in project changed since it was read or written.</summary>
     public void Save()
+    {
+        var text = Serialize();
+        if (text == savedProject)
+            return;
+        File.WriteAllText(Path.Combine(Root, ProjectFileName), text);
+        savedProject = text;
+    }
+
+    /// <summary>
+    /// Renames a resource in the stand-in project, which announces the change to its watchers, and
+    /// moves its code files and those of its events and instances to their new places.
+    /// </summary>
+    public void Rename(ResourceBase resource, string newName)
+    {
+        var resources = Descendants(resource).ToList();
+        var oldFiles = resources.Select(CodeFile).ToList();
+        resource.name = newName;
+        for (int i = 0; i < resources.Count; i++)
+        {
+            var newFile = CodeFile(resources[i]);
+            if (oldFiles[i] == null || newFile == oldFiles[i] || !File.Exists(oldFiles[i]))
+                continue;
+            fileCache.Remove(oldFiles[i]);
+            Directory.CreateDirectory(Path.GetDirectoryName(newFile));
+            File.Move(oldFiles[i], newFile);
+        }
+        Save();
+    }
+
+    private static IEnumerable<ResourceBase> Descendants(ResourceBase resource) => resource.Children.SelectMany(Descendants).Prepend(resource);
+
+    private string Serialize()
     {
         var resources = GMProject.GetProjectResources(ContainerSorting.None).ToList();
         var file = new ProjectFile
@@ -133,7 +169,7 @@ public sealed class ProjectFolder
             Assets = resources.Where(x => x is not (GMScript or GMObject or GMRoom or GMTimeline or GMExtension))
                 .GroupBy(x => x.resourceType).ToDictionary(x => x.Key, x => x.Select(a => a.name).ToList()),
         };
-        File.WriteAllText(Path.Combine(Root, ProjectFileName), JsonSerializer.Serialize(file, JsonOptions));
+        return JsonSerializer.Serialize(file, JsonOptions);
     }
 
     /// <summary>The code file of a script, event, moment, room or room instance; null for other resources.</summary>

@@ -226,6 +226,16 @@ public sealed class RenameIdentifierRewriter(GmlVariable oldVariable, string new
         var oldLocalContext = LocalContext;
         CallingContext = funcContext.CallingContext;
         LocalContext = funcContext;
+        // Parameters are locals of the function, renamed where they are declared as var names are.
+        foreach (var param in expression.Parameters)
+        {
+            if (LocalContext == old.Context && param.Name == old.Identifier)
+            {
+                param.Name = newIdent;
+                DidModifyAst = true;
+            }
+            AcceptVar(param.Initializer);
+        }
         // The hoisted context becomes self for the body, so bare names in the body resolve against
         // the object, constructor or script that owns it.
         contextStack.Push(hoistedContext);
