@@ -46,6 +46,12 @@ public static class RewriteEngine
             return RewriteStage.Empty;
         }
 
+        // A function's tree lies in the script that declares it, so that script is the one rewritten.
+        while (targetContext != null && !targetContext.OwnsScript)
+        {
+            targetContext = targetContext.ParentContext;
+        }
+
         var changes = new List<(ResourceContext, string)>();
         var skipped = new List<string>();
         // Read once before the loop and passed to ResetDidModifyAst before every script, so each

@@ -729,7 +729,7 @@ public sealed class RenameIdentifierRewriter(GmlVariable oldVariable, string new
         var variable = ResolveIdentifierVariable(expression);
         if (variable.Identifier == old.Identifier
             && (variable.Context == old.Context
-                || (old.Type.Type == eGmlType.Function && old.Type.Context == variable.Context)))
+                || (old.Type.Type == eGmlType.Function && old.Type.Context == variable.Type?.Context)))
         {
             expression.Value = newIdent;
             DidModifyAst = true;
