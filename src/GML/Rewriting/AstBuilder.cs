@@ -84,13 +84,14 @@ namespace DalroMex.Feather.GML.Rewriting
             {
                 Expression result;
                 // The stored subtree is returned as it is, not copied, and takes over the
-                // placeholder's parens, braces and semicolon in place of its own.
+                // placeholder's parens, braces and semicolon where the placeholder has them; its own
+                // stay otherwise, so a braced body or a grouped operand keeps its delimiters.
                 if (resolvements.TryGetValue(expression.Value, out result)) {
-                    result.LeftParenToken = expression.LeftParenToken;
-                    result.RightParenToken = expression.RightParenToken;
-                    result.LeftBraceToken = expression.LeftBraceToken;
-                    result.RightBraceToken = expression.RightBraceToken;
-                    result.TerminatingSemicolon = expression.TerminatingSemicolon;
+                    result.LeftParenToken = expression.LeftParenToken ?? result.LeftParenToken;
+                    result.RightParenToken = expression.RightParenToken ?? result.RightParenToken;
+                    result.LeftBraceToken = expression.LeftBraceToken ?? result.LeftBraceToken;
+                    result.RightBraceToken = expression.RightBraceToken ?? result.RightBraceToken;
+                    result.TerminatingSemicolon = expression.TerminatingSemicolon ?? result.TerminatingSemicolon;
                     return result;
                 }
                 return base.Visit(expression);

@@ -1,0 +1,2 @@
+hp = 10;
+spawn_enemies(1);

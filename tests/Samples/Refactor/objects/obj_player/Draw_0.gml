@@ -1,0 +1,2 @@
+draw_set_colour(c_red);
+draw_self();

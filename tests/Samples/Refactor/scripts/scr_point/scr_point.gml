@@ -1,0 +1,4 @@
+function Point() constructor {
+	px = 1;
+	px = 2;
+}
