@@ -23,6 +23,7 @@ public class RefactorTests
     [Theory]
     [InlineData("scr_math", "Change expression to use '\\/' instead", "scripts/scr_math/scr_math.gml", "return _value  / 2 == 1.5;")]
     [InlineData("scr_math", "Change 'for' statement to 'repeat' statement", "scripts/scr_math/scr_math.gml", "repeat ( 3) {\n\tshow_debug_message(\"tick\");\n}")]
+    [InlineData("scr_math", "Wrap in with(all)", "scripts/scr_math/scr_math.gml", "\nwith(all)speed = 0;\n")]
     [InlineData("obj_player:Draw_0", "Reset Draw Setting", "objects/obj_player/Draw_0.gml", "draw_self();\ndraw_set_colour(c_white);")]
     [InlineData("scr_spawn", "Change 'if' statement to '??=' statement", "scripts/scr_spawn/scr_spawn.gml", "total ??= 0;")]
     [InlineData("scr_spawn", "Configure Rule 'GM2061'/Disable once with comment/Disable once with comment", "scripts/scr_spawn/scr_spawn.gml", "// Feather disable once GM2061\r\nif (total")]
