@@ -835,7 +835,8 @@ public sealed class FindAllReferences
         
         /// <summary>
         /// Variables are equal when they are the same instance, or when they share an identifier
-        /// and equal contexts. A null left side is never equal.
+        /// and equal contexts, or, for a function, the same function context whatever the self
+        /// context of the call. A null left side is never equal.
         /// </summary>
         private static bool VarIsEqual(GmlVariable lhs, GmlVariable rhs)
         {
@@ -849,7 +850,8 @@ public sealed class FindAllReferences
                 return true;
             }
 
-            return lhs.Identifier == rhs.Identifier && ContextIsEqual(lhs.Context, rhs.Context);
+            return lhs.Identifier == rhs.Identifier && (ContextIsEqual(lhs.Context, rhs.Context)
+                || (rhs.Type == eGmlType.Function && rhs.Type.Context != null && ContextIsEqual(lhs.Type?.Context, rhs.Type.Context)));
         }
         
         /// <summary>

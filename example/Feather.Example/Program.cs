@@ -1,9 +1,12 @@
+using System.Text.RegularExpressions;
 using DalroMex.Feather;
 using DalroMex.Feather.GML.Parser.Visitors.Debugging;
+using DalroMex.Feather.GUI.Intellisense;
 using DalroMex.Feather.Rule.Compiler;
 using DalroMex.Feather.Rule.Rewriting;
 using Feather.Logic;
 using SolbeTec.Plugins.Feather.Utility;
+using SolbeTec.Resources;
 
 namespace Feather.Example;
 
@@ -24,6 +27,10 @@ public static class Program
                                        rename the identifier at that place across the project
           rename-asset <project> <old name> <new name>
                                        rename an asset; its references follow when the settings say so
+          refs <project> <resource> <line> <column>
+                                       list every reference to the identifier at that place
+          complete <project> <resource> <line> <column>
+                                       list the completions for the cursor before that column
         A resource is named as lint prints it, e.g. scr_util or obj_player:Step_0.
         """;
 
@@ -75,6 +82,20 @@ public static class Program
                 var variable = VariableAt(host.FindContext(args[0]), int.Parse(args[1]), int.Parse(args[2]))
                     ?? throw new ArgumentException($"No identifier at {args[1]}:{args[2]} in {args[0]}.");
                 PrintChanges(host, () => RewriteEngine.Stage(new RenameIdentifierRewriter(variable, args[3])).Commit());
+                return true;
+            case "refs":
+                var target = VariableAt(host.FindContext(args[0]), int.Parse(args[1]), int.Parse(args[2]));
+                if (target == null)
+                    host.Output.WriteLine($"Nothing to find at {args[1]}:{args[2]} in {args[0]}.");
+                else
+                    foreach (var token in FindAllReferences.SearchForVariable(target).OrderBy(x => host.Project.Contexts[x.Resource]?.Name, StringComparer.Ordinal).ThenBy(x => x.Line).ThenBy(x => x.Column))
+                        host.Output.WriteLine($"{host.Project.Contexts[token.Resource]?.Name} {token.Line}:{token.Column}");
+                return true;
+            case "complete":
+                var resource = host.Project.Contexts.FirstOrDefault(x => x.OwnsScript && x.Name.Replace(" ", "") == args[0].Replace(" ", ""))?.Container
+                    ?? host.Folder.GMProject.FindResourceByName(args[0]) ?? throw new ArgumentException($"No resource '{args[0]}' in the project.");
+                foreach (var item in Complete(host, resource, int.Parse(args[1]), int.Parse(args[2])))
+                    host.Output.WriteLine($"{item.Name} {item.Kind} {item.Type}");
                 return true;
             case "rename-asset":
                 var asset = host.Folder.GMProject.FindResourceByName(args[0])
@@ -133,6 +154,25 @@ public static class Program
             return null;
         ContextUtility.ResolveContextAtPosition(context, line - 1, column - 1, out var local, out var self, out var other);
         return ContextUtility.ResolveVariableFromPath(word, local, self, other, false).variable;
+    }
+
+    /// <summary>
+    /// The completions offered at a place, as the editor asks for them: the partial identifier
+    /// before the cursor is the candidate, and the member chain before it (such as "obj." or
+    /// "new ") is the context. A resource with no context (code the library does not analyse)
+    /// gets the completions that need none.
+    /// </summary>
+    public static IReadOnlyList<FeatherCompletionItem> Complete(HostRuntime host, ResourceBase resource, int line, int column)
+    {
+        var text = host.Folder.Read(host.Folder.CodeFile(resource)).Split('\n')[line - 1].TrimEnd('\r')[..(column - 1)];
+        var match = Regex.Match(text, @"(\bnew\s+|(?:[A-Za-z_][\w]*(?:\[[^\]]*\])?\.)*)([A-Za-z_]\w*)?$");
+        var driver = new CodeCompletionDriver(false) { UserSnippetsDirectory = Path.Combine(host.Folder.Root, "snippets") };
+        driver.RefreshLanguageSpecCache();
+        var chain = match.Groups[1].Value.StartsWith("new") ? "new " : match.Groups[1].Value;
+        if (host.Project.Contexts[resource] == null)
+            return driver.RequestOfflineCodeCompletions(resource, match.Groups[2].Value);
+        return driver.RequestCodeCompletions(resource, match.Groups[2].Value, chain, line, column, CancellationToken.None)
+            ?? throw new InvalidOperationException($"No completions for {resource.name} at {line}:{column}.");
     }
 
     /// <summary>Runs a change, lets the library reparse as it asks, and prints each file that changed.</summary>
