@@ -759,6 +759,11 @@ public sealed class FindAllReferences
 
         public override int Visit(MacroExpression expression)
         {
+            if (expression.Name == target.Identifier && ContextIsEqual(Context, target.Context))
+            {
+                Results.Add(expression.NameToken);
+            }
+
             return 0;
         }
 
@@ -828,6 +833,15 @@ public sealed class FindAllReferences
             if (trackAsReference && VarIsEqual(variable, target))
             {
                 Results.Add(expr.EndToken);
+            }
+
+            // The tokenizer expands a macro where it is used; the body's tokens point back at the
+            // use, which is a reference to the macro.
+            Token use = expr.Token?.MacroReference;
+            if (trackAsReference && use != null && use.Value == target.Identifier
+                && Context.Project.Macros.TryGetValue(use.Value, out GmlMacro macro) && ContextIsEqual(macro.Context, target.Context))
+            {
+                Results.Add(use);
             }
 
             return variable;

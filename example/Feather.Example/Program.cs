@@ -152,6 +152,9 @@ public static class Program
         context.GetExpressionAtPosition(line - 1, column, out var word, out _, out _);
         if (string.IsNullOrEmpty(word))
             return null;
+        // A macro stands for its body wherever it is used, so it is known by its name.
+        if (context.Project.Macros.TryGetValue(word, out var macro))
+            return new GmlVariable(macro.NameToken, macro.Context);
         ContextUtility.ResolveContextAtPosition(context, line - 1, column - 1, out var local, out var self, out var other);
         return ContextUtility.ResolveVariableFromPath(word, local, self, other, false).variable;
     }

@@ -1,0 +1,2 @@
+hp = START_HP;
+side = Team.Blue;

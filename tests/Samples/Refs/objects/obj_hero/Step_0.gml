@@ -1,0 +1,1 @@
+if (hp <= 0) hp = START_HP;
