@@ -95,10 +95,9 @@ namespace DalroMex.Feather.GML.Parser.Expressions
         public Expression Body { get; }
 
         /// <summary>
-        /// When the body has a left brace, that brace is used as the start instead of the function
-        /// keyword.
+        /// The function keyword starts the node; the body's left brace stands in only without it.
         /// </summary>
-        public override Token StartToken => Body?.LeftBraceToken ?? FunctionToken;
+        public override Token StartToken => FunctionToken ?? Body?.LeftBraceToken;
 
         public override Token EndToken
         {

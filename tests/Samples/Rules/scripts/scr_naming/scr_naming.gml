@@ -1,0 +1,3 @@
+#macro maxHp 10
+var bad_name = 1;
+var goodName = 2;

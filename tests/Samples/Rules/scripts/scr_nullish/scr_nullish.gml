@@ -1,0 +1,3 @@
+var t = undefined;
+if (t == undefined) t = 0;
+if (t == undefined) t = 0; else t = 1;

@@ -1,0 +1,12 @@
+/// @param {Array} _list
+function first(_list) {
+	return _list;
+}
+/// @param {Real} _n
+function half(_n = "x") {
+	return _n / 2;
+}
+var k = 1 - "s";
+var a = abs(function() {});
+var b = abs(1, 2);
+var f = first(5);
