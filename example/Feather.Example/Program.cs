@@ -81,6 +81,8 @@ public static class Program
             case "rename":
                 var variable = VariableAt(host.FindContext(args[0]), int.Parse(args[1]), int.Parse(args[2]))
                     ?? throw new ArgumentException($"No identifier at {args[1]}:{args[2]} in {args[0]}.");
+                if (!RenameIdentifierRewriter.IsIdentifierRenameable(variable.Identifier, variable.Context))
+                    throw new ArgumentException($"'{variable.Identifier}' cannot be renamed.");
                 PrintChanges(host, () => RewriteEngine.Stage(new RenameIdentifierRewriter(variable, args[3])).Commit());
                 return true;
             case "refs":

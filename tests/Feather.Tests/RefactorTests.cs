@@ -93,5 +93,6 @@ public class RefactorTests
 
         Assert.Equal("No quick fix 999 for scr_math.", Assert.Throws<ArgumentException>(() => host.Run("fix", "scr_math", "999")).Message);
         Assert.Equal("No identifier at 7:1 in scr_spawn.", Assert.Throws<ArgumentException>(() => host.Run("rename", "scr_spawn", "7", "1", "x")).Message);
+        Assert.Equal("'instance_create_layer' cannot be renamed.", Assert.Throws<ArgumentException>(() => host.Run("rename", "scr_spawn", "3", "5", "x")).Message);
     }
 }
