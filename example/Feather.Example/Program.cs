@@ -171,7 +171,7 @@ public static class Program
         var match = Regex.Match(text, @"(\bnew\s+|(?:[A-Za-z_][\w]*(?:\[[^\]]*\])?\.)*)([A-Za-z_]\w*)?$");
         var driver = new CodeCompletionDriver(false) { UserSnippetsDirectory = Path.Combine(host.Folder.Root, "snippets") };
         driver.RefreshLanguageSpecCache();
-        var chain = match.Groups[1].Value.StartsWith("new") ? "new " : match.Groups[1].Value;
+        var chain = Regex.IsMatch(match.Groups[1].Value, @"^new\s") ? "new " : match.Groups[1].Value;
         if (host.Project.Contexts[resource] == null)
             return driver.RequestOfflineCodeCompletions(resource, match.Groups[2].Value);
         return driver.RequestCodeCompletions(resource, match.Groups[2].Value, chain, line, column, CancellationToken.None)

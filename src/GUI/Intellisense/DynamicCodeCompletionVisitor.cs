@@ -167,7 +167,7 @@ internal sealed class DynamicCodeCompletionVisitor : ContextualVisitor
     {
         expression.Conditional.Accept(this);
         expression.Body.Accept(this);
-        if (IsExpressionInRange(expression.Body))
+        if (IsExpressionInRange(expression.Conditional))
             Heuristic = BindRankingHeuristic(GmlType.Real);
         return 0;
     }
