@@ -709,6 +709,24 @@ public sealed class FindAllReferences
 
         public override int Visit(EnumExpression expression)
         {
+            // The enum's name is matched by the context its type points at, a member by the enum
+            // context that owns it.
+            if (Context.Project.Enums.TryGetValue(expression.Name, out ResourceContext enumContext))
+            {
+                if (expression.Name == target.Identifier && ContextIsEqual(target.Type?.Context, enumContext))
+                {
+                    Results.Add(expression.NameToken);
+                }
+
+                foreach (EnumExpression.Declaration decl in expression.Declarations)
+                {
+                    if (decl.Identifier == target.Identifier && ContextIsEqual(target.Context, enumContext))
+                    {
+                        Results.Add(decl.IdentifierToken);
+                    }
+                }
+            }
+
             return base.Visit(expression);
         }
 

@@ -20,6 +20,12 @@ public class CompletionTests
         Assert.Equal(["px InstanceVariable Any", "py InstanceVariable Any"], await Complete("scr_main", 12, 9));
     }
 
+    [Fact]
+    public async Task CompleteAfterSelfInCodeWithNoInstanceAnswersWithoutItems()
+    {
+        Assert.Empty(await Complete("scr_self", 1, 14)); // var k = self.|
+    }
+
     [Theory]
     [InlineData("scr_main", 8, 23, "_speed LocalVariable Any", "_steps LocalVariable Any", "total LocalVariable Real")] // total = _steps * |_speed
     [InlineData("scr_main", 15, 32, "hp InstanceVariable Real")]               // obj_player.h|p

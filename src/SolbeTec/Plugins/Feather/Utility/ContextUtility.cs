@@ -209,7 +209,7 @@ namespace SolbeTec.Plugins.Feather.Utility
                                     : selfContext.ParentContext.Type == ContextType.Event
                                         ? new GmlType(eGmlType.Id, "Instance", selfContext)
                                         : eGmlType.Struct
-                            : selfContext.Type == ContextType.Struct
+                            : selfContext?.Type == ContextType.Struct
                                 ? new GmlType(eGmlType.Struct, selfContext.Name, selfContext)
                                 : new GmlType(eGmlType.Id, "Instance", selfContext),
                         "other" => new GmlType(eGmlType.Id, "Instance", otherContext),
