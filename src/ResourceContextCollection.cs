@@ -546,6 +546,14 @@ public sealed class ResourceContextCollection : IReadOnlyList<ResourceContext>
 		for (int i = 0; i < newContexts.Count; i++)
 		{
 			var context = newContexts[i];
+			// A function that an earlier discovery in this loop removed is skipped: its declarer
+			// has made a new one, and visiting the old one would declare its nested functions
+			// under a context that is gone.
+			if (context.Type == ContextType.Function && (!functions.TryGetValue(context.Name, out var live) || !ReferenceEquals(live, context)))
+			{
+				continue;
+			}
+
 			var compiler = new GmlCompilerDiscovery(context, true);
 			context.Visit(compiler);
 

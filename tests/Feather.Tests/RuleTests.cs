@@ -144,6 +144,17 @@ public class RuleTests
     }
 
     [Fact]
+    public async Task ConstructorMethodsReadTheConstructorsVariables()
+    {
+        var host = await Host.Open("Rules");
+        host.Settings.UseStrictTypes = true;
+
+        // items, set by the constructor, is an Array in a method and in a static method; ghost is never set.
+        Assert.Equal(["scr_bag 3:55 GM1013 Warn Variable 'ghost' is read in 'Bag$$put' but never declared"],
+            host.Run("lint").Lines().Where(x => x.StartsWith("scr_bag ")));
+    }
+
+    [Fact]
     public async Task TypeMismatches()
     {
         var lines = await Lint("scr_types");
