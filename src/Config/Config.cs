@@ -350,7 +350,7 @@ namespace DalroMex.Feather.Config
                 // character of the opposite case; digits and underscores pass. ALL_UPPER accepts
                 // "MAX_HP2" and rejects "Max_HP".
                 case NameStyle.ALL_UPPER:
-                    for (int i = start; i < end; i++)
+                    for (int i = start; i < start + length; i++)
                     {
                         char ch = ident[i];
 
@@ -359,7 +359,7 @@ namespace DalroMex.Feather.Config
                     }
                     return true;
                 case NameStyle.all_lower:
-                    for (int i = start; i < end; i++)
+                    for (int i = start; i < start + length; i++)
                     {
                         char ch = ident[i];
                         if (char.IsUpper(ch) && !char.IsDigit(ch) && ch != '_')
@@ -419,7 +419,7 @@ namespace DalroMex.Feather.Config
                 }
 
                 underscoreTail = 0;
-                while (newEnd > 0)
+                while (newEnd > newStart)
                 {
                     if (ident[newEnd - 1] is not '_')
                         break;
@@ -446,12 +446,12 @@ namespace DalroMex.Feather.Config
             
             // When ident already begins with Prefix, start skips it so the prefix is not written
             // twice: "sprhero" also becomes "sprHero".
-            if (ident.StartsWith(Prefix))
+            if (ident.Substring(start).StartsWith(Prefix))
                 start += Prefix.Length;
 
             // A suffix that is already present is likewise cut from the body, so it is not
             // case-converted and then appended a second time by Append(Suffix).
-            if (ident.EndsWith(Suffix))
+            if (ident.Substring(0, end).EndsWith(Suffix))
                 end -= Suffix.Length;
 
             switch (Style)
@@ -538,7 +538,11 @@ namespace DalroMex.Feather.Config
                         prevUppercase = true;
                         wordStart = false;
                     }
-                    else wordStart = !prevUppercase;
+                    else
+                    {
+                        wordStart = !prevUppercase || (i < identLen - 1 && char.IsLower(ident[i + 1]));
+                        prevUppercase = false;
+                    }
                 }
                 else
                 {
@@ -549,8 +553,8 @@ namespace DalroMex.Feather.Config
                         wordStart = true;
                         continue;
                     }
-                    // The first lowercase letter after a run of capitals is treated as the start
-                    // of a new word.
+                    // Any leftover run state is cleared here; the last capital of a run that is
+                    // followed by a lowercase letter has already opened the new word.
                     if (prevUppercase)
                     {
                         prevUppercase = false;

@@ -45,6 +45,7 @@ public class RuleTests
         Assert.Equal([
             "scr_naming 1:8 GM2017 Suggestion This name does not follow the naming rules; suggested name: MAX_HP",
             "scr_naming 2:5 GM2017 Suggestion This name does not follow the naming rules; suggested name: badName",
+            "scr_naming 4:5 GM2017 Suggestion This name does not follow the naming rules; suggested name: httpServer",
         ], lines);
     }
 
