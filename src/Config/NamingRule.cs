@@ -189,7 +189,7 @@ namespace DalroMex.Feather.Config
                 // ---- Trailing Underscore Processing ----
                 // Jump past trailing underscores.
                 trailingUnderscoreCount = 0;
-                while (length > 0) {
+                while (length > offset) {
                     if (ident[length - 1] != '_')
                         break;
                     length--;
@@ -213,11 +213,11 @@ namespace DalroMex.Feather.Config
             builder.Append(Prefix);
             // The prefix is always written out; an existing prefix is skipped in the source so it
             // does not appear twice.
-            if (ident.StartsWith(Prefix))
+            if (ident.AsSpan(firstIdentCharIdx, lastIdentCharIdx - firstIdentCharIdx).StartsWith(Prefix, StringComparison.Ordinal))
                 firstIdentCharIdx += Prefix.Length;
-            // The suffix check uses the whole identifier, so with preserved trailing underscores
-            // an existing suffix is not detected.
-            if (ident.EndsWith(Suffix))
+            // The suffix check ignores preserved trailing underscores, so an existing suffix
+            // before them is detected.
+            if (ident.AsSpan(firstIdentCharIdx, lastIdentCharIdx - firstIdentCharIdx).EndsWith(Suffix, StringComparison.Ordinal))
                 lastIdentCharIdx -= Suffix.Length;
             
             // Perform refactor depending on the selected style.
@@ -307,7 +307,8 @@ namespace DalroMex.Feather.Config
                         upperNext = false;
                     }
                     else {
-                        upperNext = !foundTrailingUpper;
+                        upperNext = !foundTrailingUpper || (i < identLen - 1 && char.IsLower(ident[i + 1]));
+                        foundTrailingUpper = false;
                     }
                 }
                 else {
