@@ -1261,11 +1261,12 @@ public sealed class DependencyWalker
         {
             var oldVar = currentVarDeclIdent; currentVarDeclIdent = null;
             newStack++;
+            var depth = variableStack.Count;
             expression.FunctionExpression.Accept(this);
             newStack--;
             currentVarDeclIdent = oldVar;
 
-            var variable = variableStack.Count > 0 ? variableStack.Peek() : null;
+            var variable = variableStack.Count > depth ? variableStack.Peek() : null;
             if (variable != null &&
                 variable.Type.Type == eGmlType.Struct &&
                 variable.Type.Context != null)
