@@ -44,7 +44,8 @@ public static class DocumentUtility
 
             // The trigger is the last non-whitespace character before the cursor, or '\0' when it
             // sits at the end of the line.
-            triggerCharacter = (i >= 0 && i < lineLength - 1) ? line[i] : '\0';
+            if (offset == -1)
+                triggerCharacter = (i >= 0 && i < lineLength - 1) ? line[i] : '\0';
 
             // Get 'word' as we go backwards from the hosue
             var insideString = false;
