@@ -410,6 +410,7 @@ public sealed class FeatherProject
         // HookResourceModificationWatch, but it is released here along with the rest.
         resource.StopWatchingForChange(this.Resource_OnRoomInstanceNameChanged, "name");
         resource.StopWatchingForChange(this.Resource_DocumentChanged, "document");
+        resource.OnRefreshed -= this.Resource_OnRefreshed;
         
         resource.StopWatchingForChange(this.Resource_EventListChanged, "eventList");
      
@@ -471,9 +472,10 @@ public sealed class FeatherProject
             // Moments are matched by reference on their event, so a reordered moment is neither
             // removed nor added again.
             List<GMMoment> added = container.momentList.Where(x => !this.Contexts.Contains(x.evnt)).ToList();
+            List<GMTimeline> timelines = this.GMProject.GetResourcesByType<GMTimeline>().Cast<GMTimeline>().Append(container).ToList();
             List<ResourceContext> removed = this.Contexts.Where(x => 
-                    ReferenceEquals(x.Container, container) && 
-                    container.momentList.All(y => !ReferenceEquals(y.evnt, x.Container)))
+                    x.Type == ContextType.Moment && 
+                    timelines.All(t => t.momentList.All(y => !ReferenceEquals(y.evnt, x.Container))))
                 .ToList();
 
             foreach (ResourceContext context in removed)
@@ -555,7 +557,7 @@ public sealed class FeatherProject
             if (sender is not GMRInstance instance)
                 return;
 
-            if (this.IsApprovedRoomInstance(instance))
+            if (this.IsApprovedRoomInstance(instance) && !this.Contexts.Contains(instance))
             {
                 this.Contexts.Add(new ResourceContext(ContextType.InstanceCreationCode, instance, this));
                 FeatherRuntime.ParseProject(true);
@@ -754,7 +756,7 @@ public sealed class FeatherProject
 
                 while (this.isProjectParsing)
                 {
-                    if ((DateTime.UtcNow - startTime).Milliseconds < 250)
+                    if ((DateTime.UtcNow - startTime).TotalMilliseconds > 250)
                     {
                         return;
                     }
