@@ -322,6 +322,7 @@ namespace DalroMex.Feather {
 			resource.StopWatchingForChange(Resource_NameChanged, "name");
 			resource.StopWatchingForChange(Resource_OnRoomInstanceNameChanged, "name");
 			resource.StopWatchingForChange(Resource_DocumentChanged, "document");
+			resource.OnRefreshed -= Resource_OnRefreshed;
 			resource.StopWatchingForChange(Resource_EventListChanged, "eventList");
 			resource.StopWatchingForChange(Resource_ObjectPropertiesChanged, "properties");
 			resource.StopWatchingForChange(Resource_ObjectPropertiesChanged, "parentObjectId");
@@ -365,8 +366,8 @@ namespace DalroMex.Feather {
 
 				var missing = resource.momentList.Where(x => !this.Contexts.Contains(x.evnt)).ToList();
 				var unknown = this.Contexts
-					.Where(x => x.Container == resource)
-					.Where(x => !resource.momentList.Any(y => y.evnt == x.Container))
+					.Where(x => x.Type == ContextType.Moment)
+					.Where(x => !GMProject.GetResourcesByType<GMTimeline>().OfType<GMTimeline>().Any(t => t.momentList.Any(y => y.evnt == x.Container)))
 					.ToList();
 
 				foreach (var context in unknown)
@@ -423,7 +424,7 @@ namespace DalroMex.Feather {
 				if (!(sender is GMRInstance resource))
 					return;
 
-				if (IsApprovedRoomInstance(resource)) {
+				if (IsApprovedRoomInstance(resource) && !this.Contexts.Contains(resource)) {
 					this.Contexts.Add(new ResourceContext(ContextType.InstanceCreationCode, resource, this));
 					FeatherRuntime.ParseProject(true);
 				}
