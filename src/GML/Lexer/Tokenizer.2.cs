@@ -202,6 +202,7 @@ namespace DalroMex.Feather.GML.Lexer {
                     // currentLineStartIndex; the column must be measured from the line the string
                     // began on.
                     int strInitialLineStartIdx = currentLineStartIndex;
+                    bool unterminated = false;
                     while (true) {
                         // Make sure the source hasnt ended yet.
                         if (index >= length) {
@@ -211,6 +212,7 @@ namespace DalroMex.Feather.GML.Lexer {
                             lintMessages.Add(LintType.Error, tok, "GM1100", "Unterminated string.");
                             precedingWhitespace.Clear();
                             yield return tok;
+                            unterminated = true;
                             break;
                         }
 
@@ -243,7 +245,8 @@ namespace DalroMex.Feather.GML.Lexer {
                     }
 
                     // Push the string token.
-                    yield return new Token(strTokenType, literalBuilder.ToString(), precedingWhitespace.ToString(), resourceId, startLine, startIndex - strInitialLineStartIdx + 1, startIndex);
+                    if (!unterminated)
+                        yield return new Token(strTokenType, literalBuilder.ToString(), precedingWhitespace.ToString(), resourceId, startLine, startIndex - strInitialLineStartIdx + 1, startIndex);
                     // The terminator is emitted only once every nesting level has closed, after
                     // the final string part.
                     precedingWhitespace.Clear();
@@ -262,7 +265,6 @@ namespace DalroMex.Feather.GML.Lexer {
                     // Keyword lookup is case sensitive, so `If` is an identifier while `if` is a
                     // keyword.
                     Token tk = new Token(Keywords.TryGetValue(ident, out TokenType type) ? type : TokenType.Ident, ident, precedingWhitespace.ToString(), resourceId, currentLine, startIndex - currentLineStartIndex + 1, startIndex);
-                    precedingWhitespace.Clear();
 
                     // If we arent in the middle of expanding a macro, and the macro dictionary
                     // contains an entry for this identifier, perform macro expansion.
@@ -375,6 +377,7 @@ namespace DalroMex.Feather.GML.Lexer {
             // Only the first expanded token keeps the whitespace before the macro reference; later
             // ones keep the whitespace from the macro body.
             string cachedPrecedingWhitespace = precedingWhitespace.ToString();
+            precedingWhitespace.Clear();
             foreach (Token token in macro.BodyTokens) {
                 // The body is looked up in the macro dictionary without a null check, so any
                 // expansion needs macros to be non-null; the caller ensures this.
