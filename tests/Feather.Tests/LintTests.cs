@@ -25,6 +25,7 @@ public class LintTests
 
         var quiet = host.Run("lint").Lines().Where(x => x.StartsWith("scr_quiet")).ToList();
 
+        // The disable once before a line that starts with a macro silences that line too.
         Assert.Equal(["scr_quiet 4:1 GM2063 Suggestion Draw alpha is changed and not reset to 1 by the end of the script"], quiet);
     }
 

@@ -195,7 +195,6 @@ namespace DalroMex.Feather.GML.Lexer {
                         startIndex - currentLineStartIndex + 1,
                         startIndex
                     );
-                    precedingWhitespace.Clear();
                     // A matching macro name is replaced by its body's tokens, each linked back to
                     // this identifier; the name right after #macro is left alone because
                     // isMacroExpression is already set.
@@ -317,6 +316,7 @@ namespace DalroMex.Feather.GML.Lexer {
             // Captured when this expansion begins; only the first yielded token gets it, and later
             // ones keep their body whitespace.
             string cachedPrecedingWhitespace = precedingWhitespace.ToString();
+            precedingWhitespace.Clear();
             // Bodies of macros that name a built-in function are passed through without expanding
             // identifiers.
             bool expandSubmacros = !macro.NamesBuiltInFunction;

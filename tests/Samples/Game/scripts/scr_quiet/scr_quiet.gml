@@ -2,3 +2,6 @@
 draw_set_alpha(0.5);
 // Feather restore GM2063
 draw_set_alpha(0.25);
+#macro HALF global.half
+// Feather disable once GM1041
+HALF = 1 - "s";
