@@ -181,6 +181,15 @@ internal static class Evaluator
 						didComply = result == expect.boolean;
 					}
 					break;
+				case ArgSpec.SpecType.STRING:
+					{
+						// A plain string literal is compared by its text, other literals never match,
+						// and anything else is unknown.
+						if (arg is NumberExpression or BooleanExpression) return false;
+						if (arg is not StringExpression { IsTemplate: false } str) return null;
+						didComply = str.Value == expect.str;
+					}
+					break;
 			}
 
 			if (!didComply)
