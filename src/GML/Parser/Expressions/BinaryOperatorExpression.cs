@@ -82,9 +82,9 @@ namespace DalroMex.Feather.GML.Parser.Expressions
             if (!(other is BinaryOperatorExpression that))
                 return false;
 
-            // Operator is not compared here but is part of the hash. Equal nodes with different
-            // operators are still consistent, because base.NodeEquals compares Token.
-            return Equals(Left, that.Left)
+            // Operator is compared here and is part of the hash, so equal nodes share a hash code.
+            return Operator == that.Operator
+                && Equals(Left, that.Left)
                 && Equals(Right, that.Right)
                 && base.NodeEquals(other);
         }
