@@ -53,8 +53,8 @@ public sealed class MacroExpression : Expression
     }
 
     /// <summary>
-    /// The body list hashes by reference while equality compares it element by element, so two
-    /// equal macros with separate lists can hash differently.
+    /// The body list hashes element by element, as equality compares it, so two
+    /// equal macros with separate lists hash alike.
     /// </summary>
-    public override int GetHashCode() => ((base.GetHashCode() * 397 ^ (NameToken != null ? NameToken.GetHashCode() : 0)) * 397 ^ (ConfigToken != null ? ConfigToken.GetHashCode() : 0)) * 397 ^ (BodyTokens != null ? BodyTokens.GetHashCode() : 0);
+    public override int GetHashCode() => ((base.GetHashCode() * 397 ^ (NameToken != null ? NameToken.GetHashCode() : 0)) * 397 ^ (ConfigToken != null ? ConfigToken.GetHashCode() : 0)) * 397 ^ (BodyTokens != null ? BodyTokens.Aggregate(0, (h, t) => h * 397 ^ (t != null ? t.GetHashCode() : 0)) : 0);
 }
