@@ -42,8 +42,15 @@ public sealed class StringExpression : Expression
 		if( other is not StringExpression expression )
 			return false;
 		
-		// TemplateExpressions are not compared; two strings are equal when their base fields
+		// Two strings are equal when their base fields and their template parts
 		// match.
-		return base.NodeEquals( expression );
+		if( !base.NodeEquals( expression ) || TemplateExpressions.Count != expression.TemplateExpressions.Count )
+			return false;
+		
+		for( int i = 0; i < TemplateExpressions.Count; i++ )
+			if( !TemplateExpressions[i].NodeEquals( expression.TemplateExpressions[i] ) )
+				return false;
+		
+		return true;
 	}
 }
