@@ -12,6 +12,7 @@ namespace DalroMex.Feather.GML.Parser.Parselets
 			
 			bool hex = false;
 			bool bin = false;
+			bool css = false;
 			
 			// Hex numerals
 			if (value.Length > 0 && value[0] == '$')
@@ -23,6 +24,7 @@ namespace DalroMex.Feather.GML.Parser.Parselets
 			{
 				value = token.Value.Substring(1);
 				hex = true;
+				css = true;
 				
 				if (value.Length != 6)
 				{
@@ -50,7 +52,12 @@ namespace DalroMex.Feather.GML.Parser.Parselets
 			if (hex)
 			{
 				if (TryParse(value, 16, out long hexResult))
+				{
+					// CSS colours are written RRGGBB but stored as BBGGRR.
+					if (css)
+						hexResult = ((hexResult & 0xFF) << 16) | (hexResult & 0xFF00) | ((hexResult >> 16) & 0xFF);
 					return new NumberExpression(token, hexResult);
+				}
 			}
 			else if (bin)
 			{
