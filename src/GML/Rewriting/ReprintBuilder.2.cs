@@ -500,8 +500,9 @@ namespace DalroMex.Feather.GML.Rewriting
 
     public int Visit(ScopedIdentifierExpression expression)
     {
-      // Starts with LeftBraceToken but ends with RightParenToken. This order must stay as it is
-      // for round-trip output.
+      // Starts with LeftParenToken and LeftBraceToken and ends with RightParenToken. This order
+      // must stay as it is for round-trip output.
+      PrintToken(expression.LeftParenToken);
       PrintToken(expression.LeftBraceToken);
       PrintToken(expression.Token);
       for (int i = 0; i < expression.PackageIdTokens.Count; i++)
