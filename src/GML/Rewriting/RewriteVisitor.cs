@@ -43,26 +43,31 @@ public abstract class RewriteVisitor : IExpressionVisitor<Expression>
 
 	public virtual Expression Visit(NewExpression expression)
 	{
-		// The inner function expression and the delete target are passed through unvisited, so
-		// overrides for their child nodes never run beneath these nodes.
-		return new NewExpression(expression, expression.FunctionExpression);
+		// The inner function expression is visited. If the rewritten result is not a call, the
+		// original function expression is kept.
+		var function = expression.FunctionExpression.Accept(this) as CallExpression ?? expression.FunctionExpression;
+		return new NewExpression(expression, function);
 	}
 
 	public virtual Expression Visit(DeleteExpression expression)
 	{
-		return new DeleteExpression(expression, expression.Expression);
+		var target = expression.Expression.Accept(this);
+		return new DeleteExpression(expression, target);
 	}
 
 	public virtual Expression Visit(TryCatchFinallyExpression expression)
 	{
-		// None of the try, catch or finally parts are visited, so rewrites do not reach code
-		// inside them unless a subclass overrides this method.
-		return new TryCatchFinallyExpression(expression, expression.Try, expression.CatchToken, expression.CatchCaptureToken, expression.Catch, expression.FinallyToken, expression.Finally);
+		// The try part is visited, and the catch and finally parts are visited when present.
+		var @try = expression.Try.Accept(this);
+		var @catch = expression.Catch?.Accept(this);
+		var @finally = expression.Finally?.Accept(this);
+		return new TryCatchFinallyExpression(expression, @try, expression.CatchToken, expression.CatchCaptureToken, @catch, expression.FinallyToken, @finally);
 	}
 
 	public virtual Expression Visit(ThrowExpression expression)
 	{
-		return new ThrowExpression(expression, expression.Expression);
+		var thrown = expression.Expression.Accept(this);
+		return new ThrowExpression(expression, thrown);
 	}
 
 	public virtual Expression Visit(StructLiteralExpression expression)
