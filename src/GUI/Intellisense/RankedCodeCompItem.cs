@@ -159,10 +159,13 @@ internal sealed class RankedCodeCompItem
 
             //Slide the scanner ahead in another search
             int k = itemName.IndexOf('_', scanPosition);
+            int nextUpper = scanPosition + 1;
+            while (nextUpper < itemLength && !char.IsAsciiLetterUpper(itemName[nextUpper]))
+                nextUpper++;
 
             // The parts are not checked against one another: the scan only jumps to the next
             // underscore or uppercase letter and matches the candidate again from there.
-            if (k != -1) //Edge case for looking ahead after all of an identifier characters are matched, but we have candidate characters left
+            if (k != -1 && k < nextUpper) //Edge case for looking ahead after all of an identifier characters are matched, but we have candidate characters left
                 scanPosition = k + 1; //The character after the underscore
             else
             {
@@ -302,13 +305,15 @@ internal sealed class RankedCodeCompItemCollection
         if (items == null)
             throw new ArgumentNullException(nameof(items));
 
-        try
+        foreach (FeatherCompletionItem item in items)
         {
-            foreach (FeatherCompletionItem item in items)
+            try
+            {
                 Add(item, scale);
-        }
-        catch
-        {
+            }
+            catch
+            {
+            }
         }
     }
 
