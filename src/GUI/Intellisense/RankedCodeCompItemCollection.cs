@@ -48,14 +48,14 @@ internal sealed class RankedCodeCompItemCollection
     public void AddRange(IEnumerable<FeatherCompletionItem> items, int scale = 1)
     {
         if (items == null) throw new ArgumentNullException(nameof(items));
-        try
+        foreach (FeatherCompletionItem item in items)
         {
-            foreach (FeatherCompletionItem item in items)
+            try
             {
                 Add(item, scale);
             }
+            catch { }
         }
-        catch { }
     }
 
     public void Clear()
