@@ -162,7 +162,7 @@ public class NestedAssetDictionary<TKey, TValue> : IDictionary<TKey, TValue>, IR
 
 	public bool Remove(KeyValuePair<TKey, TValue> item)
 	{
-		return Remove(item.Key);
+		return ((ICollection<KeyValuePair<TKey, TValue>>)backing).Remove(item);
 	}
 
 	public bool Contains(KeyValuePair<TKey, TValue> item)
