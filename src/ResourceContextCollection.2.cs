@@ -269,11 +269,14 @@ public sealed class ResourceContextCollection: IReadOnlyList<ResourceContext>
 		// Removes only the first occurrence by reference, leaving equal but distinct contexts in
 		// place.
 		ListRemoveSingleReference(resources, value);
-        // Removes by name from all three maps without checking type, so a same-named entry of
-        // another kind is dropped too.
-        functions.Remove(value.Name);
-		scripts.Remove(value.Name);
-        objects.Remove(value.Name);
+        // Removes by name from each map only when the entry there is this context, so a
+        // same-named entry of another kind or a later replacement stays.
+        if (functions.TryGetValue(value.Name, out var function) && function == value)
+            functions.Remove(value.Name);
+		if (scripts.TryGetValue(value.Name, out var script) && script == value)
+			scripts.Remove(value.Name);
+        if (objects.TryGetValue(value.Name, out var obj) && obj == value)
+            objects.Remove(value.Name);
 
 		FeatherRuntime.HACK_FileCache_Remove(value.Container);
 
