@@ -473,9 +473,9 @@ public sealed class ResourceContextCollection : IReadOnlyList<ResourceContext>
 		// determine that every value in the list is being removed. We don't want the other
 		// removes to trigger that.
 		ListRemoveSingleReference(resources, value);
-		functions.Remove(value.Name);
-		scripts.Remove(value.Name);
-		objects.Remove(value.Name);
+		if (functions.TryGetValue(value.Name, out var fn) && ReferenceEquals(fn, value)) functions.Remove(value.Name);
+		if (scripts.TryGetValue(value.Name, out var sc) && ReferenceEquals(sc, value)) scripts.Remove(value.Name);
+		if (objects.TryGetValue(value.Name, out var ob) && ReferenceEquals(ob, value)) objects.Remove(value.Name);
 
 		FeatherRuntime.HACK_FileCache_Remove(value.Container);
 		project.Dependencies.Remove(value);
