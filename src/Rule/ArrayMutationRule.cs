@@ -84,9 +84,9 @@ namespace DalroMex.Feather.Rule
             var variable = ResolveVariable(expression.Left);
             // The write must be on the left of an assignment, not inside another index, and name a
             // local of the visited context.
-            if (variable != null && Current.AssignmentStack > 0 && Current.IndexerStack == 0 && Context.Meta.LocalVariables.ContainsKey(variable.Identifier) && Current.Context.Type != ContextType.Event) {
+            if (variable != null && Current.AssignmentStack > 0 && Current.IndexerStack == 0 && Current.Context.Meta.LocalVariables.ContainsKey(variable.Identifier) && Current.Context.Type != ContextType.Event) {
                 // Only queue an issue if the function does not have exactly one parent context
-                if (Context.Project.FunctionParentContexts.TryGetValue(Context.Name, out var parents) && parents.Count != 1) {
+                if (Current.Context.Project.FunctionParentContexts.TryGetValue(Current.Context.Name, out var parents) && parents.Count != 1) {
                     Current.OffendingReferences.Add(Tuple.Create(variable, expression));
                 }
             }
