@@ -612,6 +612,11 @@ namespace DalroMex.Feather.Rule.Compiler
                         {
                             Context.RaiseLintMessage(expression.Left.StartToken, expression.Right.EndToken, "GM1031", leftResult.Identifier);
                         }
+
+                        // `x ??= v` on a local implies that x may arrive undefined, so a parameter
+                        // with that name is marked as possibly optional.
+                        if (leftResult.Context == LocalContext && expression.Token.Type == TokenType.NullishCoalesceAssign)
+                            MarkParameterIgnored(leftResult.Identifier);
                     }
 
                     // A missing result means the left side cannot be assigned, for example a
@@ -1015,8 +1020,9 @@ namespace DalroMex.Feather.Rule.Compiler
                     // Other is pushed before self. This keeps SelfContext as the top of the stack
                     // and OtherContext as the entry below it. ResetNarrowingScope pops exactly
                     // these two.
+                    var currentSelf = SelfContext;
                     contextStack.Push(otherContext ?? OtherContext);
-                    contextStack.Push(selfContext ?? SelfContext);
+                    contextStack.Push(selfContext ?? currentSelf);
 
                     for (int i = 0; i < blocks.Length; ++i)
                     {
@@ -1194,6 +1200,7 @@ namespace DalroMex.Feather.Rule.Compiler
             conditionalStack--;
 
             var resultExpressionName = functionResult?.Identifier ?? "<unknown>";
+            narrowingFunction = null;
 
             IList<GmlCompositeType> argumentTypes;
             IList<bool> argumentOptional = null;
@@ -1828,6 +1835,7 @@ namespace DalroMex.Feather.Rule.Compiler
 
             // Both a struct and a generic instance can be indexed with `[$ ]`.
             bool isStruct = lType.Type == eGmlType.Struct || lType == GmlType.Instance;
+            bool steppedDown = false;
             // If we have accessor [], are we sure that we're a struct?
             //   yes, it's Struct[VAR]
             // Does that mean, if it's unknown type, error?
@@ -1860,6 +1868,7 @@ namespace DalroMex.Feather.Rule.Compiler
                 {
                     // save this for later rhs!
                     lType = lType.ElementType ?? eGmlType.ArgumentIdentity;
+                    steppedDown = true;
                 }
             }
             if (leftResult != null && (leftResult.Type != lType || IsConditional && expression.Type != TokenType.AccessorArray))
@@ -1880,7 +1889,7 @@ namespace DalroMex.Feather.Rule.Compiler
 
             if (!isStruct)
             {
-                if (IsConditional && GmlType.IsCollectionType(lType))
+                if ((!steppedDown || (expression.Type == TokenType.AccessorArray && expression.IndexY != null)) && IsConditional && GmlType.IsCollectionType(lType))
                     lType = lType.ElementType;
                 if (lType == null)
                     lType = eGmlType.ArgumentIdentity;
