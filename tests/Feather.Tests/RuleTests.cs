@@ -161,7 +161,8 @@ public class RuleTests
         var lines = await Lint("scr_types");
 
         // A JSDoc type against a default, an operand, a built-in's argument (the column is the function
-        // keyword's), a built-in's argument count, a JSDoc-typed argument.
+        // keyword's), a built-in's argument count, a JSDoc-typed argument; an is_* check narrows
+        // only its own argument, and a parameter set with ??= may be left out.
         Assert.Equal([
             "scr_types 6:15 GM1045 Warn Type String does not match the expected type Real",
             "scr_types 9:9 GM1041 Warn Type mismatch: expected Real, but found String",

@@ -609,6 +609,13 @@ namespace DalroMex.Feather.Rule.Compiler
 									);
 								}
 							}
+
+							// `??=` on a local marks the parameter of the same name as possibly
+							// optional, since the code expects it to be undefined.
+							if (left.Context == this.LocalContext && expression.Token.Type == TokenType.NullishCoalesceAssign)
+							{
+								this.MarkParameterIgnored(left.Identifier);
+							}
 						}
 
 						// GM1007 fires when the left side produced no variable record, or when it
@@ -1232,6 +1239,7 @@ namespace DalroMex.Feather.Rule.Compiler
 			int coercedArgument = -1;
 			// Used in messages when the callee produced no variable record.
 			string callingFunction = func?.Identifier ?? "<unknown>";
+			this.narrowingFunction = null;
 
 			if ((type.Type == eGmlType.Function || type == GmlType.ScriptAsset) && type.Context is ResourceContext calleeContext)
 			{
@@ -1982,6 +1990,7 @@ namespace DalroMex.Feather.Rule.Compiler
 			--this.conditionalStack;
 
 			bool isStruct = left.Type == eGmlType.Struct || left == GmlType.Instance;
+			bool steppedDown = false;
 			if (left != eGmlType.Any && left != GmlType.ArgumentIdentity)
 			{
 				if (expression.Type == TokenType.AccessorStruct && !isStruct)
@@ -2056,6 +2065,7 @@ namespace DalroMex.Feather.Rule.Compiler
 					// steps down to the element type, or to the unresolved identity when that is
 					// unknown.
 					left = left.ElementType ?? GmlType.ArgumentIdentity;
+					steppedDown = true;
 				}
 			}
 			if (result != null)
@@ -2079,11 +2089,12 @@ namespace DalroMex.Feather.Rule.Compiler
 					}
 				}
 			}
-			// A non-struct read that is still a collection steps down one more level, and anything
-			// still unknown becomes the unresolved identity.
+			// A non-struct read of a collection steps down one level here when it was not stepped
+			// down above, or for the second index of `a[@ i, j]`, and anything still unknown
+			// becomes the unresolved identity.
 			if (!isStruct)
 			{
-				if (this.IsConditional && GmlType.IsCollectionType(left))
+				if ((!steppedDown || (expression.Type == TokenType.AccessorArray && expression.IndexY != null)) && this.IsConditional && GmlType.IsCollectionType(left))
 				{
 					left = left.ElementType;
 				}
@@ -2997,8 +3008,9 @@ namespace DalroMex.Feather.Rule.Compiler
 				//	if we have a new context then apply it above the stack
 				if (self != null || other != null)
 				{
+					ResourceContext currentSelf = this.SelfContext;
 					this.contextStack.Push(other ?? this.OtherContext);
-					this.contextStack.Push(self ?? this.SelfContext);
+					this.contextStack.Push(self ?? currentSelf);
 
 					for (int i = 0; i < blocks.Length; ++i)
 					{

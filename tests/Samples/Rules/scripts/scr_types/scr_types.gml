@@ -10,3 +10,9 @@ var k = 1 - "s";
 var a = abs(function() {});
 var b = abs(1, 2);
 var f = first(5);
+if (is_string(k) && half(b)) b -= 1;
+function opt(_a, _b) {
+	_b ??= 0;
+	return _a;
+}
+opt(1);
