@@ -48,9 +48,10 @@ public sealed class GmlCompilerDiscovery : ContextualVisitor
         {
 	        diveInheritanceOneShot = false;
 	        
-	        // Runs again for each base function as it is entered, so discoverables gathered
-	        // earlier in this context are cleared.
-	        Context.Meta.ResetDiscoverables();
+	        // Runs only for the root function; base functions entered through inheritance keep
+	        // the discoverables gathered earlier in this context.
+	        if (inheritanceStack.Count == 0)
+		        Context.Meta.ResetDiscoverables();
 	        
 	        for (var i = 0; i < expression.Parameters.Count; i++)
 	        {
