@@ -423,7 +423,7 @@ namespace DalroMex.Feather.Rule.Compiler
                             // apply the documentation to the function, overriding the variable
                             variable.Type = new GmlType(eGmlType.Function, fncontext);
                             if (fncontext.DeclarationToken == null)
-                                fncontext.DeclarationToken = expression.Token;
+                                fncontext.DeclarationToken = decl.Token;
 
                             fncontext.Meta.Documentation = JsDocParser.Parse(expression.StartToken.Whitespace, Context.Project);
                         }
