@@ -60,7 +60,14 @@ namespace DalroMex.Feather.Rule
 				this.Mark(declToken, returnToken, context ?? Context);
 			}
 
-			return base.Visit(expression);
+			Token? prevDeclToken = this.currentVarDeclToken;
+			string? prevDeclIdent = this.currentVarDeclIdent;
+			this.currentVarDeclToken = null;
+			this.currentVarDeclIdent = null;
+			int result = base.Visit(expression);
+			this.currentVarDeclIdent = prevDeclIdent;
+			this.currentVarDeclToken = prevDeclToken;
+			return result;
 		}
 
 		public override int Visit(BinaryOperatorExpression expression)
