@@ -165,13 +165,14 @@ namespace DalroMex.Feather.Rule
 			if (fixable)
 			{
 				// Create fix
+				ResourceContext? targetContext = SelfContext;
 				Context.RaiseQuickFix(startToken, endToken, $"Add event '{eventname}'", fix, "10_Ungrouped");
 				void fix()
 				{
-					GMEvent ev = ObjectUtility.CreateEvent(SelfContext!, eventtype, enumb);
-					// The new event is opened on the object that contains the current context,
-					// even when it was created on a with target.
-					FeatherRuntime.HACK_OpenSearchResult(this.Context.Container!.parent!, ev);
+					GMEvent ev = ObjectUtility.CreateEvent(targetContext!, eventtype, enumb);
+					// The new event is opened on the object it was created on, which is the with
+					// target inside a with block.
+					FeatherRuntime.HACK_OpenSearchResult(ev.parent!, ev);
 				}
 			}
 		}

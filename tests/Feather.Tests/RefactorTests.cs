@@ -32,6 +32,7 @@ public class RefactorTests
     [InlineData("scr_point", "Scope as local variable", "scripts/scr_point/scr_point.gml", "\tvar px = 1;\n\tpx = 2;")]
     [InlineData("scr_spawn", "Create JSDoc Header", "scripts/scr_spawn/scr_spawn.gml", "/// @param {real} _count Description\n")]
     [InlineData("obj_player:Step_0", "Add event 'Event User 0'", "project.json", "\"Other_10\"")]
+    [InlineData("obj_player:Step_0", "Add event 'Event User 1'", "project.json", "\"Create_0\",\n        \"Other_11\"")]
     [InlineData("obj_player:Step_0", "Add missing Variable Definition 'armour'", "project.json", "\"name\": \"armour\"")]
     [InlineData("scr_math", "Create GMSprite 'spr_missing'", "project.json", "\"spr_missing\"")]
     public async Task FixChangesTheFilesAndPrintsThem(string resource, string description, string file, string expected)
