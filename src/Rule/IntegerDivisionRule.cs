@@ -45,7 +45,7 @@ internal sealed class IntegerDivisionRule : ContextualVisitor
                     Context.RaiseLintMessage(left.StartToken, right.EndToken, "GM2001");
                     // The fix range starts at the left operand's column and ends after the right
                     // operand's token text, shifted by one to a zero-based column.
-                    Context.RaiseQuickFix(expression.Token, left.Token.Column - 1, right.Token.Column + right.Token.Value.Length - 1, "Change expression to use '\\/' instead", () =>
+                    Context.RaiseQuickFix(expression.Token, left.StartToken.Column - 1, right.Token.Column + right.Token.Value.Length - 1, "Change expression to use '\\/' instead", () =>
                     {
                         RewriteEngine.Stage(new Rewriter(binop.Token), Context).Commit();
                     }, "10_Ungrouped");

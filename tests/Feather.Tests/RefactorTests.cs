@@ -16,7 +16,7 @@ public class RefactorTests
 
         var lines = host.Run("fixes", "scr_math").Lines();
 
-        Assert.Contains(lines, x => x.EndsWith(" 2:16-27 10_Ungrouped Change expression to use '\\/' instead"));
+        Assert.Contains(lines, x => x.EndsWith(" 2:9-27 10_Ungrouped Change expression to use '\\/' instead"));
         Assert.Contains(lines, x => x.EndsWith(" 2:9-27 100_ConfigureRule Configure Rule 'GM2001'/Configure rule severity/Error"));
     }
 
