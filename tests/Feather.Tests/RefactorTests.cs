@@ -46,6 +46,18 @@ public class RefactorTests
     }
 
     [Fact]
+    public async Task DeclareAsLocalGoesBeforeAStatementHoldingAFunction()
+    {
+        var host = await Host.Open("Refactor");
+        host.Settings.UseStrictTypes = true;
+
+        host.Run("fix", "obj_player:Create_0", FixNumber(host, "obj_player:Create_0", "Declare as local variable"));
+
+        Assert.Equal("score = 0;\nvar ghost = undefined;\nshow_debug_message(ghost, function() {});\n",
+            File.ReadAllText(host.FileOf("objects/obj_player/Create_0.gml")));
+    }
+
+    [Fact]
     public async Task SeverityFixIsSavedForTheNextStart()
     {
         var host = await Host.Open("Refactor");

@@ -48,9 +48,11 @@ internal sealed class AppendExpressionRewriter : RewriteVisitor
 
     public override Expression Visit(FunctionExpression expression)
     {
-        // The body is visited first so nested blocks are already rewritten, then its own statement
-        // list is processed again here for anchor matches.
-        var body = expression.Body?.Accept(this);
+        ProcessExpression(expression);
+
+        // A block body is processed once here by ProcessBlock, which visits its statements; any
+        // other body is visited directly.
+        var body = expression.Body is BlockExpression ? expression.Body : expression.Body?.Accept(this);
         var @base = expression.Base?.Accept(this) as CallExpression;
 
         if (body is BlockExpression block)
@@ -81,6 +83,7 @@ internal sealed class AppendExpressionRewriter : RewriteVisitor
         // Capacity is Count + 1 because at most one expression is added per list unless several
         // statements match.
         var newBlock = new List<Expression>(block.Count + 1);
+        var enclosingMatch = this.isAnchorMatch;
 
         if (isScript && anchor == Anchor.Start)
         {
@@ -97,7 +100,7 @@ internal sealed class AppendExpressionRewriter : RewriteVisitor
             // isAnchorMatch might have gotten programmed by a child
             this.isAnchorMatch = false;
 
-            // Visiting may recurse into nested ProcessBlock calls, which reset isAnchorMatch on
+            // Visiting may recurse into nested ProcessBlock calls, which restore isAnchorMatch on
             // return; the flag is read only after this call finishes.
             var visited = expression.Accept(this);
 
@@ -152,9 +155,9 @@ internal sealed class AppendExpressionRewriter : RewriteVisitor
             }
         }
 
-        // Cleared so a match inside this list does not leak to the statement that contains it in
+        // Restored so a match inside this list does not leak to the statement that contains it in
         // the enclosing list.
-        this.isAnchorMatch = false;
+        this.isAnchorMatch = enclosingMatch;
         return newBlock;
     }
 

@@ -1,1 +1,2 @@
 score = 0;
+show_debug_message(ghost, function() {});
