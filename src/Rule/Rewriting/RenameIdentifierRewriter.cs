@@ -363,6 +363,7 @@ public sealed class RenameIdentifierRewriter(GmlVariable oldVariable, string new
                 continue;
             }
 
+            var declName = decl.Name;
             // Only rename the identifier if it is within the local context.
             if (LocalContext == old.Context && decl.Name == old.Identifier)
             {
@@ -374,7 +375,7 @@ public sealed class RenameIdentifierRewriter(GmlVariable oldVariable, string new
             {
                 if (decl.Initializer is FunctionExpression)
                 {
-                    currentVarDeclIdent = decl.Name;
+                    currentVarDeclIdent = declName;
                 }
 
                 decl.Initializer.Accept(this);                
@@ -978,6 +979,7 @@ public sealed class RenameIdentifierRewriter(GmlVariable oldVariable, string new
             {
                 // We are renaming a property key from within an anonymous struct
                 def.Key = newIdent;
+                DidModifyAst = true;
             }
 
             AcceptVar(def.Value);
