@@ -46,11 +46,11 @@ sealed class DrawPrimitiveRule : SemanticContextualVisitor
 
     public override int Visit(ScriptExpression expression)
     {
-        // The walk is skipped only when all of its codes are ignored; GM2029 is not part of this
-        // check.
+        // The walk is skipped only when all of its codes are ignored, GM2029 included.
         if(FeatherRuntime.Settings.LintRule.GM2030 == LintType.Ignore
           && FeatherRuntime.Settings.LintRule.GM2027 == LintType.Ignore
-          && FeatherRuntime.Settings.LintRule.GM2028 == LintType.Ignore)
+          && FeatherRuntime.Settings.LintRule.GM2028 == LintType.Ignore
+          && FeatherRuntime.Settings.LintRule.GM2029 == LintType.Ignore)
             return default;
 
         return base.Visit(expression);
