@@ -32,10 +32,11 @@ internal sealed class VertexFormatRule(ResourceContext context)
 
     public override int Visit(ScriptExpression expression)
     {
-        // The walk stops only when both GM2014 and GM2015 are ignored. GM2012 and GM2013 are not
-        // part of this check.
+        // The walk stops only when GM2012, GM2013, GM2014 and GM2015 are all ignored.
         if (FeatherRuntime.Settings.LintRule.GM2014 == LintType.Ignore && FeatherRuntime.Settings.LintRule.GM2015 ==
             LintType.Ignore
+            && FeatherRuntime.Settings.LintRule.GM2012 == LintType.Ignore
+            && FeatherRuntime.Settings.LintRule.GM2013 == LintType.Ignore
            )
             return VisitResult.Stop;
         return base.Visit(expression);
