@@ -122,10 +122,9 @@ internal sealed class UnusedForLoopIndexRule : ContextualVisitor
         // The first loop to assign a name owns it; later loops reusing the name do not replace the
         // entry.
         if (expression.Operator == TokenType.Assign &&
-            expression.Left is IdentifierExpression leftIdentifier &&
-            !trackedIndices.ContainsKey(leftIdentifier.Value))
+            expression.Left is IdentifierExpression leftIdentifier)
         {
-            trackedIndices.Add(leftIdentifier.Value, new TrackedIndex(lastForStatementToken));
+            trackedIndices.TryAdd(leftIdentifier.Value, new TrackedIndex(lastForStatementToken));
             ignoredIdentifiers.Add(leftIdentifier.Value);
         }
 
@@ -137,10 +136,9 @@ internal sealed class UnusedForLoopIndexRule : ContextualVisitor
         for (var i = 0; i < expression.Declarations.Count; i++)
         {
             var declaration = expression.Declarations[i];
-            if (trackIdentifiers &&
-                !trackedIndices.ContainsKey(declaration.Name))
+            if (trackIdentifiers)
             {
-                trackedIndices.Add(declaration.Name, new TrackedIndex(lastForStatementToken));
+                trackedIndices.TryAdd(declaration.Name, new TrackedIndex(lastForStatementToken));
                 ignoredIdentifiers.Add(declaration.Name);
             }
 

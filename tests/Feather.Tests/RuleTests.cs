@@ -117,6 +117,7 @@ public class RuleTests
     {
         var lines = await Lint("scr_loop");
 
+        // The third loop reuses the first one's unused index; its own header does not count as a use.
         Assert.Equal(["scr_loop 1:1 GM2004 Suggestion The loop index is never used; a repeat loop would do"], lines);
     }
 
