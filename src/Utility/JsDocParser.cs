@@ -201,6 +201,9 @@ namespace DalroMex.Feather.Utility
                 case Directive.Context:
                     jsDoc.Context = TakeDescription(content, ref i, limit, jsDoc.CommentStyle).Trim();
                     break;
+                case Directive.None:
+                    TakeDescription(content, ref i, limit, jsDoc.CommentStyle);
+                    break;
             }
         }
 
@@ -322,9 +325,8 @@ namespace DalroMex.Feather.Utility
                 if (prevLineEnded) {
                     prevLineEnded = false;
                     builder.AppendLine();
-                } else {
-                    // The first line also gets a leading space here; the caller's Trim or the
-                    // final TrimEnd does not remove it, only Context trims it.
+                } else if (builder.Length > 0) {
+                    // Parts after the first are joined with a single space.
                     builder.Append(' ');
                 }
                 builder.Append(line);
@@ -420,8 +422,7 @@ namespace DalroMex.Feather.Utility
         }
 
         /// <summary>
-        /// Returns the trailing run of spaces and tabs in reverse order; it only equals the
-        /// original run when the run uses one character kind.
+        /// Returns the trailing run of spaces and tabs in their original order.
         /// </summary>
         public static string DetectTabString(string whitespace)
         {
@@ -435,7 +436,7 @@ namespace DalroMex.Feather.Utility
                 if (c != ' ' && c != '\t') {
                     break;
                 }
-                builder.Append(c);
+                builder.Insert(0, c);
             }
             return builder.ToString();
         }
