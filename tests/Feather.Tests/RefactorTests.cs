@@ -16,12 +16,13 @@ public class RefactorTests
 
         var lines = host.Run("fixes", "scr_math").Lines();
 
-        Assert.Contains(lines, x => x.EndsWith(" 2:16-27 10_Ungrouped Change expression to use '\\/' instead"));
+        Assert.Contains(lines, x => x.EndsWith(" 2:9-27 10_Ungrouped Change expression to use '\\/' instead"));
         Assert.Contains(lines, x => x.EndsWith(" 2:9-27 100_ConfigureRule Configure Rule 'GM2001'/Configure rule severity/Error"));
     }
 
     [Theory]
     [InlineData("scr_math", "Change expression to use '\\/' instead", "scripts/scr_math/scr_math.gml", "return _value  / 2 == 1.5;")]
+    [InlineData("scr_point", "Change expression to use '\\/' instead", "scripts/scr_point/scr_point.gml", "try {\n\tvar half = 3  / 2 == 1.5;")]
     [InlineData("scr_math", "Change 'for' statement to 'repeat' statement", "scripts/scr_math/scr_math.gml", "repeat ( 3) {\n\tshow_debug_message(\"tick\");\n}")]
     [InlineData("scr_math", "Wrap in with(all)", "scripts/scr_math/scr_math.gml", "\nwith(all)speed = 0;\n")]
     [InlineData("obj_player:Draw_0", "Reset Draw Setting", "objects/obj_player/Draw_0.gml", "draw_self();\ndraw_set_colour(c_white);")]
@@ -31,6 +32,7 @@ public class RefactorTests
     [InlineData("scr_point", "Scope as local variable", "scripts/scr_point/scr_point.gml", "\tvar px = 1;\n\tpx = 2;")]
     [InlineData("scr_spawn", "Create JSDoc Header", "scripts/scr_spawn/scr_spawn.gml", "/// @param {real} _count Description\n")]
     [InlineData("obj_player:Step_0", "Add event 'Event User 0'", "project.json", "\"Other_10\"")]
+    [InlineData("obj_player:Step_0", "Add event 'Event User 1'", "project.json", "\"Create_0\",\n        \"Other_11\"")]
     [InlineData("obj_player:Step_0", "Add missing Variable Definition 'armour'", "project.json", "\"name\": \"armour\"")]
     [InlineData("scr_math", "Create GMSprite 'spr_missing'", "project.json", "\"spr_missing\"")]
     public async Task FixChangesTheFilesAndPrintsThem(string resource, string description, string file, string expected)
@@ -41,6 +43,18 @@ public class RefactorTests
 
         Assert.Contains("--- " + file + "\n", output);
         Assert.Contains(expected, File.ReadAllText(host.FileOf(file)));
+    }
+
+    [Fact]
+    public async Task DeclareAsLocalGoesBeforeAStatementHoldingAFunction()
+    {
+        var host = await Host.Open("Refactor");
+        host.Settings.UseStrictTypes = true;
+
+        host.Run("fix", "obj_player:Create_0", FixNumber(host, "obj_player:Create_0", "Declare as local variable"));
+
+        Assert.Equal("score = 0;\nvar ghost = undefined;\nshow_debug_message(ghost, function() {});\n",
+            File.ReadAllText(host.FileOf("objects/obj_player/Create_0.gml")));
     }
 
     [Fact]

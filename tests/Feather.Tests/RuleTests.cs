@@ -45,6 +45,7 @@ public class RuleTests
         Assert.Equal([
             "scr_naming 1:8 GM2017 Suggestion This name does not follow the naming rules; suggested name: MAX_HP",
             "scr_naming 2:5 GM2017 Suggestion This name does not follow the naming rules; suggested name: badName",
+            "scr_naming 4:5 GM2017 Suggestion This name does not follow the naming rules; suggested name: httpServer",
         ], lines);
     }
 
@@ -116,6 +117,7 @@ public class RuleTests
     {
         var lines = await Lint("scr_loop");
 
+        // The third loop reuses the first one's unused index; its own header does not count as a use.
         Assert.Equal(["scr_loop 1:1 GM2004 Suggestion The loop index is never used; a repeat loop would do"], lines);
     }
 
@@ -160,7 +162,8 @@ public class RuleTests
         var lines = await Lint("scr_types");
 
         // A JSDoc type against a default, an operand, a built-in's argument (the column is the function
-        // keyword's), a built-in's argument count, a JSDoc-typed argument.
+        // keyword's), a built-in's argument count, a JSDoc-typed argument; an is_* check narrows
+        // only its own argument, and a parameter set with ??= may be left out.
         Assert.Equal([
             "scr_types 6:15 GM1045 Warn Type String does not match the expected type Real",
             "scr_types 9:9 GM1041 Warn Type mismatch: expected Real, but found String",
