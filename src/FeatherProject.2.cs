@@ -472,7 +472,7 @@ public sealed class FeatherProject
             // Moments are matched by reference on their event, so a reordered moment is neither
             // removed nor added again.
             List<GMMoment> added = container.momentList.Where(x => !this.Contexts.Contains(x.evnt)).ToList();
-            List<GMTimeline> timelines = this.GMProject.GetResourcesByType<GMTimeline>().Cast<GMTimeline>().Append(container).ToList();
+            List<GMTimeline> timelines = this.GMProject.GetResourcesByType<GMTimeline>().Append(container).ToList();
             List<ResourceContext> removed = this.Contexts.Where(x => 
                     x.Type == ContextType.Moment && 
                     timelines.All(t => t.momentList.All(y => !ReferenceEquals(y.evnt, x.Container))))

@@ -367,7 +367,7 @@ namespace DalroMex.Feather {
 				var missing = resource.momentList.Where(x => !this.Contexts.Contains(x.evnt)).ToList();
 				var unknown = this.Contexts
 					.Where(x => x.Type == ContextType.Moment)
-					.Where(x => !GMProject.GetResourcesByType<GMTimeline>().OfType<GMTimeline>().Any(t => t.momentList.Any(y => y.evnt == x.Container)))
+					.Where(x => !GMProject.GetResourcesByType<GMTimeline>().Any(t => t.momentList.Any(y => y.evnt == x.Container)))
 					.ToList();
 
 				foreach (var context in unknown)
