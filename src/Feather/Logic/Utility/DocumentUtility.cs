@@ -51,7 +51,7 @@ namespace Feather.Logic.Utility
                 // before a trailing '\r', which Split on '\n' leaves in place.
                 var parseColumn = Math.Min(column - 1, maxColumn - 1);
 
-                var beform = Math.Max(0, parseColumn);
+                var wordEnd = Math.Max(0, parseColumn);
                 var c = parseColumn;
                 var start = parseColumn;
                 while (c > 0 && char.IsWhiteSpace(line[c]))
@@ -123,14 +123,14 @@ namespace Feather.Logic.Utility
                 var isValidRange = parseColumn <= start;
                 parseColumn = Math.Clamp(parseColumn, 0, Math.Max(0, column - 1));
                 // Continuing the example, indexes 8 to 10 ('bar') are identifier characters, so
-                // beform reaches 11 and the word is "foo.bar" at offset 4. A '.' ends this scan
+                // wordEnd reaches 11 and the word is "foo.bar" at offset 4. A '.' ends this scan
                 // but is included, so a cursor on "foo" yields "foo.".
-                for (; beform < maxColumn; beform++)
+                for (; wordEnd < maxColumn; wordEnd++)
                 {
-                    var nextChar = line[beform];
+                    var nextChar = line[wordEnd];
                     if (nextChar == '.')
                     {
-                        beform++;
+                        wordEnd++;
                         break;
                     }
                     if (!char.IsLetterOrDigit(nextChar) && nextChar != '_' && nextChar != '#' && nextChar != '@')
@@ -142,9 +142,9 @@ namespace Feather.Logic.Utility
                 {
                     // On a continued line the text up to its last non-whitespace character is
                     // always included, even past characters that stop the forward scan.
-                    beform = Math.Max(beform, start + 1);
+                    wordEnd = Math.Max(wordEnd, start + 1);
                 }
-                var value = (isValidRange && beform > parseColumn) ? line.Substring(parseColumn, beform - parseColumn) : "";
+                var value = (isValidRange && wordEnd > parseColumn) ? line.Substring(parseColumn, wordEnd - parseColumn) : "";
                 // Pieces from earlier lines are prepended with no separator, and offset and
                 // offsetLine follow the earliest piece.
                 expression.Insert(0, value);
