@@ -19,7 +19,7 @@ internal sealed class UnusedForLoopIndexRule : ContextualVisitor
 {
     private bool trackIdentifiers;
     private bool inForConditional;
-    private bool stupidHack;
+    private bool inCompoundCondition;
     private Token lastForStatementToken;
     /// <summary>
     /// Names set in the current for's initializer; a mention of them in the step is not counted as
@@ -108,9 +108,9 @@ internal sealed class UnusedForLoopIndexRule : ContextualVisitor
             expression.Operator == TokenType.ConditionalAnd ||
             expression.Operator == TokenType.ConditionalOr))
         {
-            stupidHack = true;
+            inCompoundCondition = true;
             base.Visit(expression);
-            stupidHack = false;
+            inCompoundCondition = false;
             return 0;
         }
         
@@ -155,7 +155,7 @@ internal sealed class UnusedForLoopIndexRule : ContextualVisitor
     {
         // A name read in its own header is ignored, so "i++" in the step or "i < n" in the
         // condition does not mark it used.
-        if (stupidHack || !ignoredIdentifiers.Contains(expression.Value))
+        if (inCompoundCondition || !ignoredIdentifiers.Contains(expression.Value))
         {
             if (trackedIndices.TryGetValue(expression.Value, out var variable))
             {
