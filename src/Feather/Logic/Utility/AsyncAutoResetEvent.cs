@@ -53,11 +53,15 @@ namespace Feather.Logic.Utility
             TaskCompletionSource tcs = null;
             lock (_queue)
             {
-                if (_queue.Count > 0)
+                // A waiter whose token was cancelled has already completed; it is dropped, and the
+                // signal goes to the next live waiter.
+                while (tcs == null && _queue.Count > 0)
                 {
                     tcs = _queue.Dequeue();
+                    if (tcs.Task.IsCompleted)
+                        tcs = null;
                 }
-                else if (!_signaled)
+                if (tcs == null && !_signaled)
                 {
                     _signaled = true;
                 }
