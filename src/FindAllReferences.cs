@@ -47,7 +47,7 @@ public sealed class FindAllReferences
         }
 
         // One token can be recorded more than once, for example when nested captures end on the
-        // same token or when an assignment's right side is visited twice. Distinct relies on Token
+        // same token. Distinct relies on Token
         // equality to collapse these, so each reference is returned once.
         return references.Distinct().ToList();
     }
@@ -257,7 +257,6 @@ public sealed class FindAllReferences
                     assignmentStack++;
                     AcceptAndCaptureVariable(expression.Left, true);
                     conditionalStack++;
-                    expression.Right.Accept(this);
                     AcceptAndCaptureVariable(expression.Right, true);
                     conditionalStack--;
                     assignmentStack--;

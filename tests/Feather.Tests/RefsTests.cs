@@ -16,7 +16,7 @@ public class RefsTests
     // an enum and an enum member (each with its declaration), and a place with no name.
     [Theory]
     [InlineData("scr_refs", 4, 16, "scr_refs 4:15|scr_refs 5:2")]
-    [InlineData("obj_hero:Create_0", 1, 1, "obj_healer : Step_0 2:18|obj_hero : Create_0 1:1|obj_hero : Step_0 1:5|obj_hero : Step_0 1:14")]
+    [InlineData("obj_hero:Create_0", 1, 1, "obj_healer : Step_0 2:18|obj_hero : Create_0 1:1|obj_hero : Step_0 1:5|obj_hero : Step_0 1:14|obj_hero : Step_0 2:5|obj_hero : Step_0 2:25")]
     [InlineData("scr_refs", 3, 9, "obj_healer : Step_0 3:8|scr_refs 3:8|scr_refs 6:9")]
     [InlineData("scr_refs", 4, 11, "obj_healer : Step_0 1:1|scr_refs 4:10|scr_refs 10:1")]
     [InlineData("scr_refs", 1, 9, "obj_hero : Create_0 1:6|obj_hero : Step_0 1:19|scr_refs 1:8|scr_refs 10:16")]
