@@ -26,6 +26,20 @@ public class CompletionTests
         Assert.Empty(await Complete("scr_self", 1, 14)); // var k = self.|
     }
 
+    [Fact]
+    public async Task CompleteRightAfterTheNewKeywordAsTheCandidateOffersEveryConstructor()
+    {
+        var host = await Host.Open("Complete");
+        File.WriteAllText(host.FileOf("scripts/scr_self/scr_self.gml"), "function Pt() constructor {}\ndraw_sprite(new Pt(), 0, 0, 0);\n");
+        host.Run("lint", "scr_self");
+        var driver = new DalroMex.Feather.GUI.Intellisense.CodeCompletionDriver(false);
+
+        // The other form an editor gives for `new |`: no context, the keyword as the candidate.
+        var items = driver.RequestCodeCompletions(host.Folder.GMProject.FindResourceByName("scr_self"), "new ", "", 2, 17, CancellationToken.None);
+
+        Assert.Equal(["Point", "Pt"], items.Select(x => x.Name));
+    }
+
     [Theory]
     [InlineData("scr_main", 8, 23, "_speed LocalVariable Any", "_steps LocalVariable Any", "total LocalVariable Real")] // total = _steps * |_speed
     [InlineData("scr_main", 15, 32, "hp InstanceVariable Real")]               // obj_player.h|p

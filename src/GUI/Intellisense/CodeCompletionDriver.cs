@@ -150,7 +150,6 @@ public sealed class CodeCompletionDriver {
                 return null;
 
             var identifierHistory = GetIdentifierHistoryForResource(resource);
-            var collection = new RankedCodeCompItemCollection(candidate, identifierHistory);
             
             bool newKeyword;
             string path;
@@ -171,6 +170,8 @@ public sealed class CodeCompletionDriver {
                 path = context + candidate;
                 newKeyword = false;
             }
+
+            var collection = new RankedCodeCompItemCollection(candidate, identifierHistory);
 
             // The context lookup receives the line one lower than ResolveDynamic below does, which
             // gets cursorLine unchanged.
