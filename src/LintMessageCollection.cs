@@ -201,10 +201,10 @@ public sealed class LintMessageCollection : IList<LintMessage>,
             LintMessageDirective directive;
             if (i < directives.Count) {
                 directive = directives[i];
-                // Local directives are assumed to be stored in ascending line order; the first one
-                // below the token's line ends the scan, including any project directives after it.
+                // Local directives are assumed to be stored in ascending line order; those below the
+                // token's line are skipped, and the project directives after them are still scanned.
                 if (lineNumber < directive.Line)
-                    break;
+                    continue;
             } else if (projectDirectives is null) {
                 break;
             } else {
@@ -212,8 +212,8 @@ public sealed class LintMessageCollection : IList<LintMessage>,
                 // The view path is computed lazily and only once, and only when at least one
                 // project directive is reached.
                 viewPath ??= LintMessageDirective.GetViewPath(token.Resource);
-                if (!directive.PathMatches(viewPath)) {
-                    // No match, skip.
+                if (directive is null || !directive.PathMatches(viewPath)) {
+                    // No match, or the wildcard entry that carries no directive, skip.
                     continue;
                 }
             }

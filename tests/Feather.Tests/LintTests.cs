@@ -30,6 +30,17 @@ public class LintTests
     }
 
     [Fact]
+    public async Task DirectiveForEveryPathSilencesOtherFilesPastTheirOwnDirectives()
+    {
+        var host = await Host.Open("Game");
+
+        var step = host.Run("lint").Lines().Where(x => x.StartsWith("obj_player : Step_0")).ToList();
+
+        // scr_quiet's "disable GM2016 in *" reaches Step_0, whose own directive stands below the message.
+        Assert.Equal(["obj_player : Step_0 2:1 GM2061 Suggestion This check can be written with ??="], step);
+    }
+
+    [Fact]
     public async Task RelintReadsTheChangedFile()
     {
         var host = await Host.Open("Game");

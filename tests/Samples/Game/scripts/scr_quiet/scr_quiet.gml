@@ -5,3 +5,5 @@ draw_set_alpha(0.25);
 #macro HALF global.half
 // Feather disable once GM1041
 HALF = 1 - "s";
+// Feather disable GM2016 in *
+show_debug_message(HALF);
