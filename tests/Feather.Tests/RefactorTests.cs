@@ -23,6 +23,7 @@ public class RefactorTests
     [Theory]
     [InlineData("scr_math", "Change expression to use '\\/' instead", "scripts/scr_math/scr_math.gml", "return _value  / 2 == 1.5;")]
     [InlineData("scr_point", "Change expression to use '\\/' instead", "scripts/scr_point/scr_point.gml", "try {\n\tvar half = 3  / 2 == 1.5;")]
+    [InlineData("obj_player:Step_0", "Change expression to use '\\/' instead", "objects/obj_player/Step_0.gml", "var pair = { q: 5  / 2 == 1.5, nearest };")]
     [InlineData("scr_math", "Change 'for' statement to 'repeat' statement", "scripts/scr_math/scr_math.gml", "repeat ( 3) {\n\tshow_debug_message(\"tick\");\n}")]
     [InlineData("scr_math", "Wrap in with(all)", "scripts/scr_math/scr_math.gml", "\nwith(all)speed = 0;\n")]
     [InlineData("obj_player:Draw_0", "Reset Draw Setting", "objects/obj_player/Draw_0.gml", "draw_self();\ndraw_set_colour(c_white);")]

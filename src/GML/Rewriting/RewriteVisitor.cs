@@ -72,8 +72,14 @@ public abstract class RewriteVisitor : IExpressionVisitor<Expression>
 
 	public virtual Expression Visit(StructLiteralExpression expression)
 	{
-		// Struct member definitions are reused as they are and are not visited.
-		return new StructLiteralExpression(expression, expression.Definitions);
+		// Each member's value is visited; its key, colon and comma tokens are kept.
+		var definitions = new StructLiteralExpression.Definition[expression.Definitions.Count];
+		for (int i = 0; i < expression.Definitions.Count; i++)
+		{
+			var def = expression.Definitions[i];
+			definitions[i] = new StructLiteralExpression.Definition(def.KeyToken, def.Colon, def.Value?.Accept(this), def.Comma) { NameOfTokens = def.NameOfTokens };
+		}
+		return new StructLiteralExpression(expression, definitions);
 	}
 
 	public virtual Expression Visit(BreakExpression expression)
