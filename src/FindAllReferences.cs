@@ -47,8 +47,8 @@ public sealed class FindAllReferences
         }
 
         // One token can be recorded more than once, for example when nested captures end on the
-        // same token. Distinct relies on Token
-        // equality to collapse these, so each reference is returned once.
+        // same token. Distinct relies on Token equality to collapse these, so each reference is
+        // returned once.
         return references.Distinct().ToList();
     }
     
